@@ -42,9 +42,9 @@ public class Anim {
             gr_old=0;
             bl_old=0;
             for(int mod=0; mod<needed_bmhd; mod++) {
-                Array.Clear(vals);
-                Array.Clear(vals0);
-                Array.Clear(vals8);
+                Array.Clear(vals, 0, vals.Length);
+                Array.Clear(vals0, 0, vals0.Length);
+                Array.Clear(vals8, 0, vals8.Length);
 
                 if(planes<24) {
                     c=b;

@@ -453,9 +453,9 @@ public class Iff
 			int lb = 0;
 
 			for (j = 0; j < but_width; j++) {
-				Array.Clear (pixbuf);
-				Array.Clear (pixbufg);
-				Array.Clear (pixbufb);
+				Array.Clear (pixbuf, 0, pixbuf.Length);
+				Array.Clear (pixbufg, 0, pixbufg.Length);
+				Array.Clear (pixbufb, 0, pixbufb.Length);
 				cnt = cur;
 
 				// Not 24bit we are re-arranging the bit-planes
