@@ -516,6 +516,30 @@ public class View : Form
 		    info_time = timer.ElapsedMilliseconds;
                 }
             }
+            if (file_ext.Equals("scr")) {
+                Spectrum scr = new Spectrum();
+                timer.Reset();
+                timer.Start();
+                bool scr_load = scr.load(full);
+                timer.Stop();
+                if (scr_load==true) {
+                    bimage = new Bitmap(Spectrum.bmhd_w,Spectrum.bmhd_h,PixelFormat.Format32bppRgb);
+                    Rectangle rect = new Rectangle(0, 0, Spectrum.bmhd_w, Spectrum.bmhd_h);
+                    BitmapData bitmapData = bimage.LockBits(rect, ImageLockMode.ReadWrite, bimage.PixelFormat);
+                    IntPtr pNative = bitmapData.Scan0;
+                    System.Runtime.InteropServices.Marshal.Copy(scr.rgb, 0, pNative, scr.rgb.Length);
+                    bimage.UnlockBits(bitmapData);
+                    retval = true;
+		    info_w = Spectrum.bmhd_w;
+		    info_h = Spectrum.bmhd_h;
+		    info_d = Spectrum.bmhd_d;
+		    info_type = Spectrum.bmhd_type;
+		    info_comp = Spectrum.bmhd_comp_txt;
+		    info_frames = 0;
+		    info_fps = 0;
+		    info_time = timer.ElapsedMilliseconds;
+                }
+            }
             if (file_ext.Equals("cvi")) {
                 Cvd1 cvi = new Cvd1();
                 timer.Reset();
