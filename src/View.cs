@@ -223,6 +223,7 @@ public class View : Form
         this.Controls.Add(menuStrip1);
         // An empty string means no file was given on the command line.
         if (myfile!="") {
+        	current_file = myfile;
         	open_media(myfile);
 	}
     }
