@@ -216,6 +216,8 @@ public class Anim {
             throw new EndOfStreamException("Chunk size out of range");
         byte[] data = new byte[size];
         s.ReadExactly(data);
+        if((size&1)==1)
+            s.ReadByte();
         return data;
     }
 
@@ -346,8 +348,8 @@ public class Anim {
                                 byte[] data=new byte[40];
                                 fx.ReadExactly(data);
                                 int op = data[0];
-                                int period = siz3=Utils.swp(data[18],data[17],data[16],data[15]);
-                                bmhd_fps=period/60;
+                                int period = siz3=Utils.swp(data[17],data[16],data[15],data[14]);
+                                bmhd_fps=60/Math.Max(period,1);
                                 break;
                             case "DLTA":
                                 byte[] delta=read_chunk(fx, siz3);
@@ -391,10 +393,6 @@ public class Anim {
                                 byte[] body=read_chunk(fx, siz3);
                                 if(decode_body(body,ba1,compress))
                                     Array.Copy(ba1,ba2,ba1.Length);
-                                if((siz3&1)==1) {
-                                    byte[] pad=new byte[1];
-                                    fx.ReadExactly(pad);
-                                }
                                 frame_prcd=true;
                                 break;
                             case "CAMG":
@@ -458,7 +456,7 @@ public class Anim {
                     pic.UnlockBits(bmpData);
                     frame.pictureBox.Image = pic;
                     do {
-                        System.Threading.Thread.Sleep((int)(1000/bmhd_fps));
+                        System.Threading.Thread.Sleep((int)(1000/Math.Max(bmhd_fps,1)));
                         if(frame.stop_playback) {
                             Console.WriteLine("Stopping IFF ANIM Playback...");
                             break;
@@ -502,7 +500,7 @@ public class Anim {
             for(int i=0;i<bmhd_d && i<op_ptr.Length; i++) {
                 pos=op_ptr[i];
                 int start = 0;
-                if(pos==0) break;
+                if(pos==0) continue;
                 if(pos<0 || pos>=data.Length) return false;
 
                 do {
