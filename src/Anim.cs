@@ -303,6 +303,7 @@ public class Anim {
     public void run() {
         HAM=false;
         if(File.Exists(fn)) {
+            try {
             using(Stream fx = File.OpenRead(fn)) {
                 byte[] temp_buf=new byte[12];
                 fx.ReadExactly(temp_buf);
@@ -370,6 +371,7 @@ public class Anim {
                                 planes=buf[8];
                                 compress=buf[10];
                                 rgb = new int[bmhd_w*bmhd_h];
+                                pic.Dispose();
                                 pic=new Bitmap(bmhd_w,bmhd_h);
                                 rect = new Rectangle(0, 0, pic.Width, pic.Height);
                                     
@@ -404,6 +406,12 @@ public class Anim {
                                 if((camg&0x80)==0x80) {
                                     Console.WriteLine("--> Extra Half Bright");
                                     egs=true;
+                                    // a colour map read before this chunk gets its half-bright colours here
+                                    for(int xx=0; xx<32; xx++) {
+                                        my_rgb[32+xx].r=(my_rgb[xx].r>>1);
+                                        my_rgb[32+xx].g=(my_rgb[xx].g>>1);
+                                        my_rgb[32+xx].b=(my_rgb[xx].b>>1);
+                                    }
                                 }
                                 if((camg&0x800)==0x800) {
                                     Console.WriteLine("--> Hold And Modify (HAM)");
@@ -454,7 +462,7 @@ public class Anim {
                     ptr = bmpData.Scan0;
                     Marshal.Copy(rgb, 0, ptr, rgb.Length);
                     pic.UnlockBits(bmpData);
-                    frame.pictureBox.Image = pic;
+                    frame.show_frame(pic);
                     do {
                         System.Threading.Thread.Sleep((int)(1000/Math.Max(bmhd_fps,1)));
                         if(frame.stop_playback) {
@@ -466,6 +474,11 @@ public class Anim {
                     if(p_pos >= siz)
                         still_processing=true;
                 } while(!still_processing && !frame.stop_playback);
+            }
+            } catch(IOException e) {
+                // a file shorter than its chunks say ends playback here
+                Console.WriteLine("ANIM : Problem loading the file!");
+                Console.WriteLine(e);
             }
         }
         frame.set_play_button();
@@ -586,8 +599,8 @@ public class Anim {
                             }
                         }
                         if(o==128) {
-                            Console.WriteLine("End byte found! {0} / {1}",x,len);
-                            break;
+                            Console.WriteLine("No-op byte found! {0} / {1}",x,len);
+                            continue;
                         }
                         if(o >= 129) {
                             byte v=frame[x];

@@ -29,7 +29,7 @@ public class Avi
 		
 		if (System.IO.File.Exists(fn))
 		{
-			System.IO.Stream f1 = System.IO.File.OpenRead(fn);
+			using System.IO.Stream f1 = System.IO.File.OpenRead(fn);
 
 			bool mov = false;
 			string chunk;
@@ -93,11 +93,13 @@ public class Avi
 						case "strh":
 							byte []strm = new byte[56];
 							f1.ReadExactly(strm);
+							f1.Seek(size-56, System.IO.SeekOrigin.Current);
 							
 							stream = (""+(char)strm[0]+(char)strm[1]+(char)strm[2]+(char)strm[3]);
 							compress = (""+(char)strm[4]+(char)strm[5]+(char)strm[6]+(char)strm[7]);
 							compress = compress.ToLower();
-							if((compress!="msvc")&&(compress!="dib "))
+							// only the video stream's codec matters; an audio stream may sit beside it
+							if((stream.Equals("vids"))&&(compress!="msvc")&&(compress!="dib "))
 							{
 								ok = false;
 							}
@@ -128,6 +130,8 @@ public class Avi
 							f1.Seek(size, System.IO.SeekOrigin.Current);
 							break;
 					}
+					// chunks of odd size are padded to an even length
+					f1.Seek(size&1, System.IO.SeekOrigin.Current);
 				}
 				if(size==0)
 				{
@@ -159,7 +163,7 @@ public class Avi
 			
 			if(System.IO.File.Exists(fn))
 			{
-				System.IO.Stream f1 = System.IO.File.OpenRead(fn);
+				using System.IO.Stream f1 = System.IO.File.OpenRead(fn);
 
 				bool mov = false;
 				string chunk;
@@ -233,6 +237,7 @@ public class Avi
 								Console.WriteLine("+ Stream Header");
 								byte []strm = new byte[56];
 								f1.ReadExactly(strm);
+								f1.Seek(size-56, System.IO.SeekOrigin.Current);
 								
 								stream = (""+(char)strm[0]+(char)strm[1]+(char)strm[2]+(char)strm[3]);
 								if(stream.Equals("vids"))
@@ -245,7 +250,7 @@ public class Avi
 									int pb_rate = Utils.swp(strm[20], strm[21], strm[22], strm[23]);
 									int ticks_sc = Utils.swp(strm[24], strm[25], strm[26], strm[27]);
 									
-									bmhd_fps = ticks_sc/pb_rate;
+									bmhd_fps = ticks_sc/Math.Max(pb_rate,1);
 									Console.WriteLine("  Rate: "+ticks_sc.ToString()+" / "+pb_rate.ToString()+" ["+bmhd_fps.ToString()+"]");
 								}
 								else
@@ -282,6 +287,8 @@ public class Avi
 								f1.Seek(size, System.IO.SeekOrigin.Current);
 								break;
 						}
+						// chunks of odd size are padded to an even length
+						f1.Seek(size&1, System.IO.SeekOrigin.Current);
 					}
 					
 					if(size==0)
@@ -340,6 +347,13 @@ public class Avi
 							Console.WriteLine("AVI : Bad frame size!");
 							break;
 						}
+						if(h_buff[2]!='d')
+						{
+							// audio and other chunks between the video frames are passed over
+							f1.Seek(size+(size&1), System.IO.SeekOrigin.Current);
+							i--;
+							continue;
+						}
 						if(size > 0)
 						{
 							if(size!=pack.Length)
@@ -348,17 +362,20 @@ public class Avi
 							}
 							
 							f1.ReadExactly(pack);
+							f1.Seek(size&1, System.IO.SeekOrigin.Current);
 													
 							int ctx=0;
 							int cty=0;
 							switch(compression_type)
 							{
 								case 0:
-									if(pack.Length < (long)bmhd_w*bmhd_h*3)
+									// each row is padded to a multiple of four bytes
+									int stride = (bmhd_w*3+3)&~3;
+									if(pack.Length < (long)stride*bmhd_h)
 										break;
 									for(int d=0; d<bmhd_h; d++)
 									{
-										cty = ((bmhd_h-1)-d)*(bmhd_w*3);
+										cty = ((bmhd_h-1)-d)*stride;
 										for(int s=0; s<bmhd_w; s++)
 										{
 											dmp1[ctx]=-16777216+(pack[cty+2]<<16) + (pack[cty+1]<<8) + (pack[cty]);
@@ -377,12 +394,12 @@ public class Avi
 							IntPtr whereto = bd.Scan0;
 							System.Runtime.InteropServices.Marshal.Copy(dmp1, 0, whereto, dmp1.Length);
 							finalbmp.UnlockBits(bd);
-							frame.pictureBox.Image = finalbmp;
+							frame.show_frame(finalbmp);
 						}
 						
 						//handle delay here. test for pause here also.
 						do{
-							Thread.Sleep(1000/bmhd_fps);	
+							Thread.Sleep(1000/Math.Max(bmhd_fps,1));	
 							if(frame.stop_playback==true)
 							{
 								Console.WriteLine("Stopping AVI Playback...");
@@ -406,6 +423,7 @@ public class Avi
 		{
 			Console.WriteLine("AVI : Problem loading the file!");
 			Console.WriteLine(e);
+			frame.set_play_button();
 		}
 	}
 }

@@ -79,6 +79,8 @@ public class Cvc
 	{
 		if(System.IO.File.Exists(fn))
 		{
+			try
+			{
 			using (System.IO.Stream sr = System.IO.File.OpenRead(fn))
 			{
 				byte []ribs = new byte[12];
@@ -152,7 +154,7 @@ public class Cvc
 					
 					finalbmp.UnlockBits(bd);
 
-					frame.pictureBox.Image = finalbmp;
+					frame.show_frame(finalbmp);
 					
 					//handle delay here. test for pause here also.
 					do{
@@ -168,6 +170,14 @@ public class Cvc
 				frame.set_play_button();
 				Console.WriteLine("Finished CVC Playback!");
 			}//filestream
+			}
+			catch(System.IO.IOException e)
+			{
+				// a file shorter than its header says ends playback here
+				Console.WriteLine("CVC : Problem loading the file!");
+				Console.WriteLine(e);
+				frame.set_play_button();
+			}
 		}//file exists
 	} //run()
 } //CVC Class

@@ -240,7 +240,11 @@ public class View : Form
     private void Form1_DragDrop(object sender, DragEventArgs e)
     {
         // Dropped files are tried in order. The loop stops at the first one that opens, so later
-        // files are ignored.
+        // files are ignored. A running player is stopped and waited for first, as Open does.
+        stop_playback = true;
+        if (backgroundThread!=null) {
+            do { Thread.Sleep(500); } while (backgroundThread.IsAlive);
+        }
         foreach (string f in (string[])e.Data.GetData(DataFormats.FileDrop)) {
             Console.WriteLine("Loading: {0}", f);
             if (f!="") {
@@ -339,7 +343,7 @@ public class View : Form
     private bool openwebpage(string myurl)
     {
       try {
-      	System.Diagnostics.Process process = new System.Diagnostics.Process();
+      	using System.Diagnostics.Process process = new System.Diagnostics.Process();
       	process.StartInfo.UseShellExecute = true;
       	process.StartInfo.FileName = myurl;
       	process.Start();
@@ -465,8 +469,9 @@ public class View : Form
                 timer.Reset();
                 timer.Start();
                 Cypic pic = new Cypic();
+                bool pic_load = pic.load(full);
                 timer.Stop();
-                if (pic.load(full)==true) {
+                if (pic_load==true) {
                     bimage = new Bitmap(pic.bmhd_w,pic.bmhd_h);
 		    int my_offset = 0;
                     for (int y=0;y<pic.bmhd_h;y++) {
@@ -711,7 +716,36 @@ public class View : Form
 	/// </summary>
 	public void set_play_button()
 	{
-		barItem[1].Image = myBitmap[2];
+		if (!post(set_play_button))
+			barItem[1].Image = myBitmap[2];
+	}
+
+	/// <summary>
+	/// Called by the player threads. A copy of the frame goes to the UI thread, so the player can
+	/// decode the next frame into its own bitmap while this one is painted. The copy it replaces
+	/// is disposed there.
+	/// </summary>
+	public void show_frame(Bitmap bmp)
+	{
+		Bitmap copy = (Bitmap)bmp.Clone();
+		if (!post(delegate { Image old = pictureBox.Image; pictureBox.Image = copy; old.Dispose(); }))
+			pictureBox.Image = copy;
+	}
+
+	/// <summary>
+	/// Hands a change from a player thread to the UI thread and returns true. It returns false on
+	/// the UI thread, or while the window has no handle yet, and the caller makes the change
+	/// itself. A change that comes after the window has closed is dropped.
+	/// </summary>
+	bool post(MethodInvoker change)
+	{
+		if (!InvokeRequired)
+			return false;
+		try {
+			BeginInvoke(change);
+		} catch (InvalidOperationException) {
+		}
+		return true;
 	}
 
     /// <summary>

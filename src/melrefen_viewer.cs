@@ -39,21 +39,21 @@ public class Flick
 					frame.info_comp = "FLI (0xAF11)";
 					int fli_speed = Utils.byte_swap (buf [16], buf [17]);
 					Console.WriteLine ("FPS: " + fli_speed);
-					bmhd_fps = 70 / Utils.byte_swap (buf [16], buf [17]);
+					bmhd_fps = 70 / Math.Max (fli_speed, 1);
 					okay = true;
 					break;
 
 				case 0xAF12:
 					frame.info_comp = "FLC (0xAF12)";
 					Console.WriteLine ("New FLC file");
-					bmhd_fps = 1000 / Utils.byte_swap (buf [16], buf [17]);
+					bmhd_fps = 1000 / Math.Max (Utils.byte_swap (buf [16], buf [17]), 1);
 					okay = true;
 					break;
 
 				default:
 					frame.info_comp = "Unknown FLI/FLC";
 					Console.WriteLine ("Unknown FLI/FLC Type" + fl_type);
-					bmhd_fps = 1000 / Utils.byte_swap (buf [16], buf [17]);
+					bmhd_fps = 1000 / Math.Max (Utils.byte_swap (buf [16], buf [17]), 1);
 					break;
 				}			
 
@@ -90,7 +90,7 @@ public class Flick
 	{
 		try {
 			if (File.Exists (fn)) {
-				var listData = File.OpenRead (fn);
+				using var listData = File.OpenRead (fn);
 
 				byte[] line = new byte[128];
 				listData.ReadExactly (line);
@@ -143,48 +143,59 @@ public class Flick
 
 						switch (fctype) {
 						case 11:
+							long cm_end = listData.Position + frame_size - 6;
 							byte[] cmcol = new byte[4];
 							listData.ReadExactly (cmcol);
 
-							int cmcount = cmcol [3];
-							if (cmcount == 0) {
-								cmcount = 256;
-							}
-
-							if (cmcount < 0) {
-								cmcount += 256;
-							}
-
-							fc_key = new byte[cmcount * 3];
-							listData.ReadExactly (fc_key);
-
-							int mapbyte = 0;
-							for (int cmap_col = 0; cmap_col < cmcount; cmap_col++) {
-								int tred = fc_key [mapbyte];
-
-								if (tred < 0) {
-									tred += 256;
+							// Each packet skips cmcol [2] entries, then sets cmcol [3] of them.
+							int cm_first = 0;
+							for (int packet = Utils.byte_swap (cmcol [0], cmcol [1]); packet > 0; packet--) {
+								cm_first += cmcol [2];
+								int cmcount = cmcol [3];
+								if (cmcount == 0) {
+									cmcount = 256;
 								}
 
-								int tgrn = fc_key [mapbyte + 1];
-
-								if (tgrn < 0) {
-									tgrn += 256;
+								if (cmcount < 0) {
+									cmcount += 256;
 								}
 
-								int tblu = fc_key [mapbyte + 2];
+								fc_key = new byte[cmcount * 3];
+								listData.ReadExactly (fc_key);
 
-								if (tblu < 0) {
-									tblu += 256;
+								int mapbyte = 0;
+								for (int cmap_col = 0; cmap_col < cmcount; cmap_col++) {
+									int tred = fc_key [mapbyte];
+
+									if (tred < 0) {
+										tred += 256;
+									}
+
+									int tgrn = fc_key [mapbyte + 1];
+
+									if (tgrn < 0) {
+										tgrn += 256;
+									}
+
+									int tblu = fc_key [mapbyte + 2];
+
+									if (tblu < 0) {
+										tblu += 256;
+									}
+
+									mapbyte += 3;
+									tred <<= 2;
+									tgrn <<= 2;
+									tblu <<= 2;
+									cmap [(cm_first + cmap_col) & 255] = (255 << 24) + (tred << 16) + (tgrn << 8) + tblu;
 								}
 
-								mapbyte += 3;
-								tred <<= 2;
-								tgrn <<= 2;
-								tblu <<= 2;
-								cmap [cmap_col] = (255 << 24) + (tred << 16) + (tgrn << 8) + tblu;
+								cm_first += cmcount;
+								if (packet > 1) {
+									listData.ReadExactly (cmcol, 2, 2);
+								}
 							}
-
+							listData.Seek (cm_end, SeekOrigin.Begin);
 							break;
 
 						case 12:
@@ -248,46 +259,56 @@ public class Flick
 							break;
 
 						case 4:
+							long cols_end = listData.Position + frame_size - 6;
 							byte[] cols = new byte[4];
 							listData.ReadExactly (cols);
 
-							int ncols = cols [3];
+							int cols_first = 0;
+							for (int packet = Utils.byte_swap (cols [0], cols [1]); packet > 0; packet--) {
+								cols_first += cols [2];
+								int ncols = cols [3];
 
-							if (ncols == 0) {
-								ncols = 256;
-							}
-
-							if (ncols < 0) {
-								ncols += 256;
-							}
-
-							fc_key = new byte[ncols * 3];
-							listData.ReadExactly (fc_key);
-
-							int byi = 0;
-							for (int a1 = 0; a1 < ncols; a1++) {
-								int tr = fc_key [byi];
-
-								if (tr < 0) {
-									tr += 256;
+								if (ncols == 0) {
+									ncols = 256;
 								}
 
-								int tg = fc_key [byi + 1];
-
-								if (tg < 0) {
-									tg += 256;
+								if (ncols < 0) {
+									ncols += 256;
 								}
 
-								int tb = fc_key [byi + 2];
+								fc_key = new byte[ncols * 3];
+								listData.ReadExactly (fc_key);
 
-								if (tb < 0) {
-									tb += 256;
+								int byi = 0;
+								for (int a1 = 0; a1 < ncols; a1++) {
+									int tr = fc_key [byi];
+
+									if (tr < 0) {
+										tr += 256;
+									}
+
+									int tg = fc_key [byi + 1];
+
+									if (tg < 0) {
+										tg += 256;
+									}
+
+									int tb = fc_key [byi + 2];
+
+									if (tb < 0) {
+										tb += 256;
+									}
+
+									byi += 3;
+									cmap [(cols_first + a1) & 255] = (255 << 24) + (tr << 16) + (tg << 8) + tb;
 								}
 
-								byi += 3;
-								cmap [a1] = (255 << 24) + (tr << 16) + (tg << 8) + tb;
+								cols_first += ncols;
+								if (packet > 1) {
+									listData.ReadExactly (cols, 2, 2);
+								}
 							}
-
+							listData.Seek (cols_end, SeekOrigin.Begin);
 							break;
 
 						case 15:
@@ -353,6 +374,55 @@ public class Flick
 							refresh = true;
 							break;
 
+						case 7:
+							// word delta: each line starts with words that skip lines (0xC000) or set
+							// the last pixel (0x8000), then a packet count; each packet skips columns
+							// and copies (count > 0) or repeats (count < 0) pixel pairs
+							fc_key = new byte[frame_size - 6];
+							listData.ReadExactly (fc_key);
+							size = 0;
+							int dl_lines = Utils.byte_swap (chunk_byte (fc_key, ref size), chunk_byte (fc_key, ref size));
+							y = 0;
+
+							for (int dl = 0; dl < dl_lines; dl++) {
+								int word;
+								do {
+									word = Utils.byte_swap (chunk_byte (fc_key, ref size), chunk_byte (fc_key, ref size));
+
+									if ((word & 0xC000) == 0xC000) {
+										y += 0x10000 - word;
+									} else if ((word & 0xC000) == 0x8000) {
+										put_index (rgb_colors, bmhd_w - 1, y, word & 0xFF);
+									}
+								} while ((word & 0x8000) != 0);
+
+								x = 0;
+								for (j = 0; j < word; j++) {
+									x += chunk_byte (fc_key, ref size);
+									size2 = (sbyte)chunk_byte (fc_key, ref size);
+
+									if (size2 > 0) {
+										for (k = 0; k < size2 * 2; k++) {
+											put_index (rgb_colors, x, y, chunk_byte (fc_key, ref size));
+											x++;
+										}
+									} else if (size2 < 0) {
+										int lo = chunk_byte (fc_key, ref size);
+										int hi = chunk_byte (fc_key, ref size);
+
+										for (k = 0; k < -size2; k++) {
+											put_index (rgb_colors, x, y, lo);
+											put_index (rgb_colors, x + 1, y, hi);
+											x += 2;
+										}
+									}
+								}
+								y++;
+							}
+
+							refresh = true;
+							break;
+
 						case 13:
 						case 14:
 						default:
@@ -381,11 +451,11 @@ public class Flick
 						IntPtr bmp_p = bmp_data.Scan0;
 						Marshal.Copy (oImg, 0, bmp_p, oImg.Length);
 						bmp.UnlockBits (bmp_data);
-						frame.pictureBox.Image=bmp;
+						frame.show_frame (bmp);
 					}
 
 					do {
-						Thread.Sleep (1000 / bmhd_fps);
+						Thread.Sleep (1000 / Math.Max (bmhd_fps, 1));
 
 						if (frame.stop_playback == true) {
 							Console.WriteLine ("Stopping FLIC Playback...");
@@ -404,6 +474,7 @@ public class Flick
 		} catch (IOException e) {
 			Console.WriteLine ("FLC : Problem loading the file!");
 			Console.WriteLine (e);
+			frame.set_play_button ();
 		}
 	}//run
 }
@@ -432,7 +503,7 @@ public class Iff
 
 	private Pixel[] my_rgb = new Pixel[256];
 
-	private void cydraw (byte[] from, int width, int height, int planes)
+	private void cydraw (byte[] from, int width, int height, int planes, int mask_planes)
 	{
 		int n = 0, i, j;
 		int r, g, b, cnt, cur, but_width;
@@ -623,8 +694,8 @@ public class Iff
 				}
 			}
 
-			// at least one byte
-			n += (but_width * planes);
+			// at least one byte, and a mask plane follows the image planes of each row
+			n += (but_width * (planes + mask_planes));
 		}
 	}
 
@@ -704,15 +775,16 @@ public class Iff
 						bmhd_w = Utils.byte_swap (bmhd_key [1], bmhd_key [0]);
 						bmhd_h = Utils.byte_swap (bmhd_key [3], bmhd_key [2]);
 						planes = bmhd_key [8];
+						mask = bmhd_key [9];
 						comp = bmhd_key [10];
 
-						if ((long)bmhd_w * bmhd_h > int.MaxValue || (long)needed (bmhd_w) * bmhd_h * planes > int.MaxValue) {
+						if ((long)bmhd_w * bmhd_h > int.MaxValue || (long)needed (bmhd_w) * bmhd_h * (planes + (mask == 1 ? 1 : 0)) > int.MaxValue) {
 							Console.WriteLine ("Image dimensions are too large! {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
 							return false;
 						}
 
 						rgb = new int[bmhd_w * bmhd_h];
-						siz1 = needed (bmhd_w) * bmhd_h * planes;
+						siz1 = needed (bmhd_w) * bmhd_h * (planes + (mask == 1 ? 1 : 0));
 						Console.WriteLine ("Loading Bitmap Header");
 						Console.WriteLine ("--> Size  : {0}", siz);
 						Console.WriteLine ("--> Dimensions  : {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
@@ -737,6 +809,13 @@ public class Iff
 						if ((md & 128) == 128) {
 							Console.WriteLine ("--> Extra Half Bright (EHB)");
 							extra_half = true;
+
+							// a colour map read before this chunk gets its half-bright colours here
+							for (int i = 0; i < 32; i++) {
+								my_rgb [32 + i].r = my_rgb [i].r >> 1;
+								my_rgb [32 + i].g = my_rgb [i].g >> 1;
+								my_rgb [32 + i].b = my_rgb [i].b >> 1;
+							}
 						}
 					
 						if ((md & 2048) == 2048) {
@@ -791,6 +870,9 @@ public class Iff
 						listData.ReadExactly (skip);
 						break;
 					}
+
+					// chunks of odd size are padded to an even length
+					listData.Seek (siz & 1, SeekOrigin.Current);
 				
 				} while (!body);
 
@@ -829,8 +911,7 @@ public class Iff
 							}
 												
 							if (m == 128) {
-								Console.WriteLine("End byte found! {0} / {1}", cnt, loadin);
-								done = true;
+								Console.WriteLine("No-op byte found! {0} / {1}", cnt, loadin);
 							}
 
 							if (m > 128) {
@@ -857,7 +938,7 @@ public class Iff
 					break;
 				}			
 							
-				cydraw (pic, bmhd_w, bmhd_h, planes);
+				cydraw (pic, bmhd_w, bmhd_h, planes, mask == 1 ? 1 : 0);
 			}
 		}
 

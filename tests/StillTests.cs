@@ -49,10 +49,10 @@ public class StillTests
         return d;
     }
 
-    static int[] ilbm(int w, int h, int depth, int comp, Bin before, Bin body)
+    static int[] ilbm(int w, int h, int depth, int comp, Bin before, Bin body, int mask = 0)
     {
         Bin form = new Bin().s("ILBM")
-            .iff("BMHD", new Bin().be16(w).be16(h).be16(0).be16(0).b(depth, 0, comp, 0).be16(0).b(1, 1).be16(w).be16(h))
+            .iff("BMHD", new Bin().be16(w).be16(h).be16(0).be16(0).b(depth, mask, comp, 0).be16(0).b(1, 1).be16(w).be16(h))
             .add(before).iff("BODY", body);
         View v = new View("");
         Assert.True(v.open_media(file("iff", new Bin().iff("FORM", form))));
@@ -73,6 +73,12 @@ public class StillTests
             want[20 + x] = (x & 1) == 0 ? g : black;
         }
         Assert.Equal(want, ilbm(20, 2, 2, 1, cmap, body));
+
+        // An odd-sized annotation is padded, and each row's mask plane follows its image plane.
+        Bin anno = new Bin().iff("ANNO", new Bin().s("abc")).iff("CMAP", new Bin().b(0, 0, 0, 255, 255, 255));
+        Bin masked = new Bin().b(0xF0, 0, 0xFF, 0xFF).b(0x0F, 0, 0xFF, 0xFF);
+        Assert.Equal(new[] { white, white, white, white, black, black, black, black, black, black, black, black, white, white, white, white },
+                     ilbm(8, 2, 1, 0, anno, masked, 1));
     }
 
     [Fact]
@@ -90,6 +96,8 @@ public class StillTests
         Bin pal = new Bin().add(new byte[9]).b(0x80, 0x40, 0x20).add(new byte[84]);
         Bin ehb = new Bin().iff("CAMG", new Bin().be32(0x80)).iff("CMAP", pal);
         Assert.Equal(argb(0xFF804020, 0xFF402010), ilbm(2, 1, 6, 0, ehb, planar(new[] { 3, 35 }, 6)));
+        Bin ehb_after = new Bin().iff("CMAP", pal).iff("CAMG", new Bin().be32(0x80));
+        Assert.Equal(argb(0xFF804020, 0xFF402010), ilbm(2, 1, 6, 0, ehb_after, planar(new[] { 3, 35 }, 6)));
     }
 
     [Fact]
