@@ -21,7 +21,7 @@ namespace Melrefen_Viewer_2
 
             if (System.IO.File.Exists(fn))
             {
-                System.IO.Stream fs = System.IO.File.OpenRead(fn);
+                using System.IO.Stream fs = System.IO.File.OpenRead(fn);
 
                 byte[] read_buf = new byte[12];
                 fs.ReadExactly(read_buf);
@@ -91,12 +91,14 @@ namespace Melrefen_Viewer_2
                             case "strh":
                                 byte[] rdbuf = new byte[56];
                                 fs.ReadExactly(rdbuf);
+                                fs.Seek(size - 56, SeekOrigin.Current);
 
                                 stag = $"{(char)rdbuf[0]}{(char)rdbuf[1]}{(char)rdbuf[2]}{((char)rdbuf[3])}";
 
                                 string tag2 = $"{(char)rdbuf[4]}{(char)rdbuf[5]}{(char)rdbuf[6]}{((char)rdbuf[7])}";
                                 tag2 = tag2.ToLower();
-                                if (tag2 != "msvc" && tag2 != "dib ")
+                                // only the video stream's codec matters; an audio stream may sit beside it
+                                if (stag.Equals("vids") && tag2 != "msvc" && tag2 != "dib ")
                                     retVal = false;
 
                                 break;
@@ -133,6 +135,8 @@ namespace Melrefen_Viewer_2
                                 fs.Seek(size, SeekOrigin.Current);
                                 break;
 					    }
+                        // chunks of odd size are padded to an even length
+                        fs.Seek(size & 1, SeekOrigin.Current);
                     }
 
 					if (size == 0) {
@@ -168,7 +172,7 @@ namespace Melrefen_Viewer_2
 
                 if (System.IO.File.Exists(fn))
                 {
-                    System.IO.Stream fs = System.IO.File.OpenRead(fn);
+                    using System.IO.Stream fs = System.IO.File.OpenRead(fn);
 
                     bool Stop = false;
                     int size;
@@ -236,6 +240,7 @@ namespace Melrefen_Viewer_2
 
                                     byte[] rdbuf = new byte[56];
                                     fs.ReadExactly(rdbuf);
+                                    fs.Seek(size - 56, SeekOrigin.Current);
                                     stream_type = $"{(char)rdbuf[0]}{(char)rdbuf[1]}{(char)rdbuf[2]}{((char)rdbuf[3])}";
 
                                     if (stream_type.Equals("vids"))
@@ -246,7 +251,7 @@ namespace Melrefen_Viewer_2
 
 										int divider = Utils.swp(rdbuf[20], rdbuf[21], rdbuf[22], rdbuf[23]);
 										int horiz = Utils.swp(rdbuf[24], rdbuf[25], rdbuf[26], rdbuf[27]);
-                                        bmhd_fps = horiz/divider;
+                                        bmhd_fps = horiz / Math.Max(divider, 1);
                                         Console.WriteLine("  Rate: " + horiz.ToString() + " / " + divider.ToString() + " [" + bmhd_fps.ToString() + "]");
 									}
 									else
@@ -284,6 +289,8 @@ namespace Melrefen_Viewer_2
 									fs.Seek(size, SeekOrigin.Current);
 									break;
 							}
+							// chunks of odd size are padded to an even length
+							fs.Seek(size & 1, SeekOrigin.Current);
 
 						}
 
@@ -331,6 +338,13 @@ namespace Melrefen_Viewer_2
 							size = Utils.swp(RDVBuf[4], RDVBuf[5], RDVBuf[6], RDVBuf[7]);
 							if (size > fs.Length - fs.Position)
 								throw new InvalidDataException("Invalid frame size");
+							if (RDVBuf[2] != 'd')
+							{
+								// audio and other chunks between the video frames are passed over
+								fs.Seek(size + (size & 1), SeekOrigin.Current);
+								n--;
+								continue;
+							}
 
 							if (size>0) // not sure if every frame has a chunk
 							{ 
@@ -339,17 +353,20 @@ namespace Melrefen_Viewer_2
 									Buf = new byte[size];
 								}
 								fs.ReadExactly(Buf);
+								fs.Seek(size & 1, SeekOrigin.Current);
 
 								int j = 0;
 								cnt = 0; // just to be safe
 
 								switch (sel) {
 									case 0: // dib
-										if (Buf.Length < bmhd_w * bmhd_h * 3)
+										// each row is padded to a multiple of four bytes
+										int stride = (bmhd_w * 3 + 3) & ~3;
+										if (Buf.Length < (long)stride * bmhd_h)
 											break;
 										for (int y = 0;y<bmhd_h;y++)
 										{
-											cnt = (bmhd_h-1-y)*((bmhd_w)*3); 
+											cnt = (bmhd_h-1-y)*stride; 
 
 											for (int x=0;x<bmhd_w;x++)
 											{
@@ -382,10 +399,12 @@ namespace Melrefen_Viewer_2
 										break;
 								}
 
+								// each frame hands on its own copy, as the next decode rewrites rgb
+								byte[] shown = (byte[])rgb.Clone();
 								frame.Dispatcher.BeginInvoke(() =>
 								{
 									frame.bm.Lock();
-									frame.bm.WritePixels(bitmap_rect, rgb, bmhd_w * 4, 0);
+									frame.bm.WritePixels(bitmap_rect, shown, bmhd_w * 4, 0);
 									frame.bm.Unlock();
 									frame.bimage.Source = frame.bm;
 								});
@@ -393,7 +412,7 @@ namespace Melrefen_Viewer_2
 
 							do
 							{
-                                System.Threading.Thread.Sleep(1000 / bmhd_fps);
+                                System.Threading.Thread.Sleep(1000 / Math.Max(bmhd_fps, 1));
                                 if (frame.stop_playback)
                                 {
 									Console.WriteLine("Stopping AVI Playback...");
@@ -418,10 +437,11 @@ namespace Melrefen_Viewer_2
                     Console.WriteLine("AVI : File does not exist?!");
                 }
             }
-            catch(IOException e)
+            catch(Exception e) when (e is IOException || e is InvalidDataException)
             {
                 Console.WriteLine("AVI : Problem loading the file!");
                 Console.WriteLine(e);
+                frame.set_play_button();
             }
 
         }

@@ -85,6 +85,8 @@ namespace Melrefen_Viewer_2
             byte[] rgb;
             if (System.IO.File.Exists(fn))
             {
+                try
+                {
                 using (System.IO.Stream fs = System.IO.File.OpenRead(fn))
                 {
                     byte[] con_buf = new byte[12];
@@ -169,10 +171,12 @@ namespace Melrefen_Viewer_2
                         Console.Write("A");
                         try
                         {
+                            // each frame hands on its own copy, as the next decode rewrites rgb
+                            byte[] shown = (byte[])rgb.Clone();
                             frame.Dispatcher.BeginInvoke(() =>
                             {
                                 frame.bm.Lock();
-                                frame.bm.WritePixels(bitmap_rect, rgb, bmhd_w * 4, 0);
+                                frame.bm.WritePixels(bitmap_rect, shown, bmhd_w * 4, 0);
                                 frame.bm.Unlock();
 
                                 frame.bimage.Source = frame.bm;
@@ -180,7 +184,7 @@ namespace Melrefen_Viewer_2
                         }
                         catch (Exception e)
                         {
-                            Console.WriteLine("Caught ", e);
+                            Console.WriteLine("Caught {0}", e);
                         }
                         Console.Write("B");
 
@@ -205,6 +209,14 @@ namespace Melrefen_Viewer_2
 
                     Console.WriteLine("Finished CVC Playback!");
 
+                }
+                }
+                catch (IOException e)
+                {
+                    // a file shorter than its header says ends playback here
+                    Console.WriteLine("CVC : Problem loading the file!");
+                    Console.WriteLine(e);
+                    frame.set_play_button();
                 }
 
             }

@@ -54,9 +54,8 @@ namespace Melrefen_Viewer_2
                             Console.WriteLine("FPS: " + fps.ToString());
                             // The header's speed field counts jiffies of 1/70 s, so 70 divided by
                             // it gives frames per second; for example 5 gives 14 fps. A speed of
-                            // zero throws DivideByZeroException, which the IOException handler
-                            // does not catch.
-                            bmhd_fps = 70 / Utils.byte_swap(head[16], head[17]);
+                            // zero is taken as one jiffy.
+                            bmhd_fps = 70 / Math.Max(fps, 1);
                             rv = true;
                             break;
                         case 0xaf12:
@@ -64,8 +63,8 @@ namespace Melrefen_Viewer_2
                             Console.WriteLine("New FLC file");
                             // In FLC the speed field is milliseconds per frame, so 1000 divided by
                             // it gives frames per second; for example 66 gives 15 fps. Integer
-                            // division means any speed above 1000 yields 0.
-                            bmhd_fps = 1000 / Utils.byte_swap(head[16], head[17]);
+                            // division means any speed above 1000 yields 0, which run plays at 1 fps.
+                            bmhd_fps = 1000 / Math.Max(Utils.byte_swap(head[16], head[17]), 1);
                             rv = true;
                             break;
                         default:
@@ -73,7 +72,7 @@ namespace Melrefen_Viewer_2
                             Console.WriteLine("Unknown FLI/FLC Type" + what.ToString());
                             // Unknown types still set a speed, but rv stays false, so the caller
                             // is told the file is not playable.
-                            bmhd_fps = 1000 / Utils.byte_swap(head[16], head[17]);
+                            bmhd_fps = 1000 / Math.Max(Utils.byte_swap(head[16], head[17]), 1);
                             break;
                     }
 
@@ -133,7 +132,7 @@ namespace Melrefen_Viewer_2
 
                 if (System.IO.File.Exists(fn))
                 {
-                    Stream input = System.IO.File.OpenRead(fn);
+                    using Stream input = System.IO.File.OpenRead(fn);
 
                     byte[] head = new byte[128];
 
@@ -185,40 +184,47 @@ namespace Melrefen_Viewer_2
                             int chunk_len = Utils.swp(chead[0], chead[1], chead[2], chead[3]);
                             int chunk_typ = Utils.byte_swap(chead[4], chead[5]);
 
-                            // Reset for every chunk, so draw reflects only the last chunk in the
-                            // frame: a palette chunk after an image chunk leaves the frame
-                            // undrawn.
-                            draw = false;
                             switch (chunk_typ)
                             {
                                 case 11: // 64-Level Color Palette Chunk
                                     {
+                                        long chunk_end = input.Position + chunk_len - 6;
                                         byte[] wh = new byte[4];
                                         input.ReadExactly(wh);
-                                        // A count of 0 means 256 colours. Byte values are never
-                                        // negative, so the following < 0 check has no effect.
-                                        int ncols = wh[3];
-                                        if (ncols == 0) ncols = 256;
-                                        if (ncols < 0) ncols += 256;
-                                        data = new byte[ncols * 3];
-                                        input.ReadExactly(data);
-                                        int ix = 0;
-                                        for (int j = 0; j < ncols; j++)
+                                        // Each packet skips wh[2] entries, then sets wh[3] of them.
+                                        int first = 0;
+                                        for (int packet = Utils.byte_swap(wh[0], wh[1]); packet > 0; packet--)
                                         {
-                                            int r = data[ix]; if (r < 0) r += 256;
-                                            int g = data[ix + 1]; if (g < 0) g += 256;
-                                            int b = data[ix + 2]; if (b < 0) b += 256;
-                                            ix += 3;
-                                            // Palette entries in this chunk range from 0 to 63,
-                                            // and shifting left by 2 scales them to 0 to 252; for
-                                            // example 63 becomes 252.
-                                            r = r << 2;
-                                            g = g << 2;
-                                            b = b << 2;
-                                            my_rgb[j].r = (byte)r;
-                                            my_rgb[j].g = (byte)g;
-                                            my_rgb[j].b = (byte)b;
+                                            first += wh[2];
+                                            // A count of 0 means 256 colours. Byte values are never
+                                            // negative, so the following < 0 check has no effect.
+                                            int ncols = wh[3];
+                                            if (ncols == 0) ncols = 256;
+                                            if (ncols < 0) ncols += 256;
+                                            data = new byte[ncols * 3];
+                                            input.ReadExactly(data);
+                                            int ix = 0;
+                                            for (int j = 0; j < ncols; j++)
+                                            {
+                                                int r = data[ix]; if (r < 0) r += 256;
+                                                int g = data[ix + 1]; if (g < 0) g += 256;
+                                                int b = data[ix + 2]; if (b < 0) b += 256;
+                                                ix += 3;
+                                                // Palette entries in this chunk range from 0 to 63,
+                                                // and shifting left by 2 scales them to 0 to 252; for
+                                                // example 63 becomes 252.
+                                                r = r << 2;
+                                                g = g << 2;
+                                                b = b << 2;
+                                                my_rgb[(first + j) & 255].r = (byte)r;
+                                                my_rgb[(first + j) & 255].g = (byte)g;
+                                                my_rgb[(first + j) & 255].b = (byte)b;
+                                            }
+                                            first += ncols;
+                                            if (packet > 1)
+                                                input.ReadExactly(wh, 2, 2);
                                         }
+                                        input.Seek(chunk_end, SeekOrigin.Begin);
                                         break;
                                     }
                                 case 12: // 0xC - Delta Frame
@@ -283,29 +289,96 @@ namespace Melrefen_Viewer_2
                                     break;
                                 case 4: // 256-Color Palette Chunk
                                     {
+                                        long chunk_end = input.Position + chunk_len - 6;
                                         byte[] wh = new byte[4];
                                         input.ReadExactly(wh);
-                                        int ncols = wh[3];
-                                        if (ncols == 0) ncols = 256;
-                                        if (ncols < 0) ncols += 256;
-                                        data = new byte[ncols * 3];
-                                        input.ReadExactly(data);
-                                        int ix = 0;
-                                        for (int j = 0; j < ncols; j++)
+                                        int first = 0;
+                                        for (int packet = Utils.byte_swap(wh[0], wh[1]); packet > 0; packet--)
                                         {
-                                            // These entries are already 8-bit, so they are stored
-                                            // without scaling.
-                                            byte r = data[ix];
-                                            byte g = data[ix + 1];
-                                            byte b = data[ix + 2];
-                                            ix += 3;
-                                            my_rgb[j].r = r;
-                                            my_rgb[j].g = g;
-                                            my_rgb[j].b = b;
+                                            first += wh[2];
+                                            int ncols = wh[3];
+                                            if (ncols == 0) ncols = 256;
+                                            if (ncols < 0) ncols += 256;
+                                            data = new byte[ncols * 3];
+                                            input.ReadExactly(data);
+                                            int ix = 0;
+                                            for (int j = 0; j < ncols; j++)
+                                            {
+                                                // These entries are already 8-bit, so they are stored
+                                                // without scaling.
+                                                byte r = data[ix];
+                                                byte g = data[ix + 1];
+                                                byte b = data[ix + 2];
+                                                ix += 3;
+                                                my_rgb[(first + j) & 255].r = r;
+                                                my_rgb[(first + j) & 255].g = g;
+                                                my_rgb[(first + j) & 255].b = b;
 
+                                            }
+                                            first += ncols;
+                                            if (packet > 1)
+                                                input.ReadExactly(wh, 2, 2);
                                         }
+                                        input.Seek(chunk_end, SeekOrigin.Begin);
                                         break;
                                     }
+                                case 7: // 0x7 - Word Delta Frame
+                                    {
+                                        data = read_chunk(input, chunk_len);
+                                        int ix = 0;
+                                        // The first word counts the lines. Each line starts with words
+                                        // that skip lines (top bits 11) or set the last pixel (top bits
+                                        // 10), then a packet count.
+                                        int lines = Utils.byte_swap((byte)next_byte(data, ref ix), (byte)next_byte(data, ref ix));
+                                        int row = 0;
+                                        for (int line = 0; line < lines; line++)
+                                        {
+                                            int word;
+                                            do
+                                            {
+                                                word = Utils.byte_swap((byte)next_byte(data, ref ix), (byte)next_byte(data, ref ix));
+                                                if ((word & 0xC000) == 0xC000)
+                                                    row += 0x10000 - word;
+                                                else if ((word & 0xC000) == 0x8000 && row < bmhd_h)
+                                                    imgPixels[bmhd_w - 1, row] = word & 0xFF;
+                                            }
+                                            while ((word & 0x8000) != 0);
+                                            if (row >= bmhd_h)
+                                                throw new IOException("Delta chunk rows out of range");
+                                            int x = 0;
+                                            for (int k = 0; k < word; k++)
+                                            {
+                                                x += next_byte(data, ref ix);
+                                                // A positive count copies that many pixel pairs, and a
+                                                // negative one repeats a single pair.
+                                                int count = (sbyte)next_byte(data, ref ix);
+                                                if (x + Math.Abs(count) * 2 > bmhd_w)
+                                                    throw new IOException("Delta packet out of range");
+                                                if (count > 0)
+                                                {
+                                                    for (int u = 0; u < count * 2; u++)
+                                                    {
+                                                        imgPixels[x, row] = next_byte(data, ref ix);
+                                                        x++;
+                                                    }
+                                                }
+                                                else if (count < 0)
+                                                {
+                                                    int lo = next_byte(data, ref ix);
+                                                    int hi = next_byte(data, ref ix);
+                                                    for (int u = 0; u < -count; u++)
+                                                    {
+                                                        imgPixels[x, row] = lo;
+                                                        imgPixels[x + 1, row] = hi;
+                                                        x += 2;
+                                                    }
+                                                }
+                                            }
+                                            row++;
+                                        }
+                                        draw = true;
+                                    }
+                                    break;
                                 case 13: //0xD - Black Frame
                                 case 14: // 0xE Don't Know 'Aggi' File Preview...
                                 default:
@@ -410,13 +483,13 @@ namespace Melrefen_Viewer_2
                                     y += 4;
                                 }
 
-                            // BeginInvoke returns at once, and the rgb buffer is shared with later
-                            // frames, so a frame that is rendered late can show pixels that were
-                            // already overwritten by the next decode.
+                            // BeginInvoke returns at once, and the next decode rewrites rgb, so each
+                            // frame hands on its own copy.
+                            byte[] shown = (byte[])rgb.Clone();
                             frame.Dispatcher.BeginInvoke(() =>
                             {
                                 this.frame.bm.Lock();
-                                this.frame.bm.WritePixels(bitmap_rect, rgb, this.bmhd_w * 4, 0);
+                                this.frame.bm.WritePixels(bitmap_rect, shown, this.bmhd_w * 4, 0);
                                 frame.bm.Unlock();
                                 this.frame.bimage.Source = this.frame.bm;
                             });
@@ -427,11 +500,11 @@ namespace Melrefen_Viewer_2
 
 
                         // Sleeps at least one frame period, then keeps sleeping while paused. Stop
-                        // is checked on each pass, so it also ends a pause. A bmhd_fps of 0 would
-                        // make this division throw.
+                        // is checked on each pass, so it also ends a pause. A bmhd_fps of 0 plays
+                        // at 1 fps.
                         do
                         {
-                            System.Threading.Thread.Sleep(1000 / bmhd_fps);
+                            System.Threading.Thread.Sleep(1000 / Math.Max(bmhd_fps, 1));
                             if (frame.stop_playback)
                             {
                                 Console.WriteLine("Stopping FLIC Playback...");
@@ -443,8 +516,8 @@ namespace Melrefen_Viewer_2
                         if (frame.stop_playback) break;
 
                     }
-                    // This is reached on normal completion or on stop, but not when an IOException
-                    // skips it, and in that case the stream is also not closed.
+                    // This is reached on normal completion or on stop; the catch below resets the
+                    // button when an IOException skips it, and the stream is closed either way.
                     frame.set_play_button();
                     input.Close();
                 }
@@ -454,6 +527,7 @@ namespace Melrefen_Viewer_2
             {
                 Console.WriteLine("FLC : Problem loading the file!"); ;
                 Console.WriteLine(ex);
+                frame.set_play_button();
             }
 
         }

@@ -295,7 +295,8 @@ namespace Melrefen_Viewer_2
         
         /// <summary>
         /// Refuses a negative size or one past the end of the stream with EndOfStreamException
-        /// before allocating.
+        /// before allocating. Chunks are padded to an even length, so the pad byte after an odd
+        /// chunk is skipped.
         /// </summary>
         private static byte[] read_chunk (Stream s, int size)
         {
@@ -305,6 +306,10 @@ namespace Melrefen_Viewer_2
             }
             byte[] data = new byte[size];
             s.ReadExactly (data);
+            if ((size & 1) == 1)
+            {
+                s.ReadByte ();
+            }
             return data;
         }
         
@@ -391,7 +396,6 @@ namespace Melrefen_Viewer_2
                                 
                             default:
                                 Console.WriteLine ("Skipping Chunk! {0}", tag);
-                                // Odd chunk sizes get no pad byte here.
                                 foo = read_chunk (s, chunk_size);
                                 break;
                         }
@@ -415,6 +419,8 @@ namespace Melrefen_Viewer_2
             
             if (File.Exists (fn))
             {
+                try
+                {
                 using (Stream s = File.OpenRead (fn))
                 {
                     byte[] buffer = new byte[12];
@@ -464,11 +470,11 @@ namespace Melrefen_Viewer_2
                                     byte [] anim_hdr = new byte[40];
                                     s.ReadExactly (anim_hdr);
                                     int time_between_frames;
-                                    // Bytes 15-18 of the animation header are read as the time
-                                    // between frames and divided by 60 to give the rate; a result
-                                    // below 1 is clamped when sleeping.
-                                    time_between_frames = chunk_size = Utils.swp (anim_hdr[18], anim_hdr[17], anim_hdr[16], anim_hdr[15]);
-                                    bmhd_fps = time_between_frames / 60;
+                                    // Bytes 14-17 of the animation header hold the time between
+                                    // frames in 1/60 s, so 60 divided by it gives the rate; a time
+                                    // of 0 is taken as 1.
+                                    time_between_frames = chunk_size = Utils.swp (anim_hdr[17], anim_hdr[16], anim_hdr[15], anim_hdr[14]);
+                                    bmhd_fps = 60 / Math.Max (time_between_frames, 1);
                                     break;
                                     
                                 case "DLTA":
@@ -523,13 +529,6 @@ namespace Melrefen_Viewer_2
                                         // two deltas both start from it.
                                         Array.Copy (delta1, delta2, delta1.Length);
                                     }
-                                    // Chunks are padded to an even length, so an odd BODY has one
-                                    // extra byte to skip.
-                                    if ((chunk_size & 1) == 1)
-                                    {
-                                        byte [] padding = new byte [1];
-                                        s.ReadExactly (padding);
-                                    }
                                     frame_ready = true;
                                     break;
                                     
@@ -545,6 +544,14 @@ namespace Melrefen_Viewer_2
                                     {
                                         Console.WriteLine ("--> Extra Half Bright");
                                         extra_half_bright = true;
+                                        // A colour map read before this chunk gets its half-bright
+                                        // colours here.
+                                        for (int i = 0; i < 32; i++)
+                                        {
+                                            my_rgb[32+i].r = my_rgb[i].r >> 1;
+                                            my_rgb[32+i].g = my_rgb[i].g >> 1;
+                                            my_rgb[32+i].b = my_rgb[i].b >> 1;
+                                        }
                                     }
                                     if ((camg & 0x800) == 0x800)
                                     {
@@ -572,8 +579,8 @@ namespace Melrefen_Viewer_2
                                     }
                                     
                                     // Half-bright adds entries 32-63 as the first colours at half
-                                    // intensity, e.g. 0xF0 becomes 0x78. CAMG must come before
-                                    // CMAP for this to apply.
+                                    // intensity, e.g. 0xF0 becomes 0x78. A CAMG after this chunk
+                                    // adds them itself.
                                     if (extra_half_bright)
                                     {
                                         cdata_pos = 0;
@@ -632,6 +639,13 @@ namespace Melrefen_Viewer_2
                     
                     } while (frame.stop_playback == false);
                 }
+                }
+                catch (IOException e)
+                {
+                    // A file shorter than its chunks say ends playback here.
+                    Console.WriteLine ("ANIM : Problem loading the file!");
+                    Console.WriteLine (e);
+                }
             }
             frame.set_play_button();
             Console.WriteLine ("Finished IFF ANIM Playback!");
@@ -685,9 +699,10 @@ namespace Melrefen_Viewer_2
                 {
                     p = rec [j];
                     int c = 0;
-                    // Stops at the first unchanged or out-of-range plane, so any planes after it
-                    // are also left unchanged.
-                    if (p <= 0 || p >= data.Length) {break;}
+                    // An unchanged plane (pointer 0) is passed over; an out-of-range pointer
+                    // stops, leaving the planes after it unchanged.
+                    if (p == 0) {continue;}
+                    if (p < 0 || p >= data.Length) {break;}
                     
                     // read the delta per column
                     do
@@ -805,11 +820,11 @@ namespace Melrefen_Viewer_2
                                 cc ++;
                             }
                         }
-                        // 128 is a no-op code, treated here as the end of the data.
+                        // 128 is a no-op code.
                         if (val == 128)
                         {
-                            Console.WriteLine ("End byte found! {0} / {1}", p, data_length);
-                            break;
+                            Console.WriteLine ("No-op byte found! {0} / {1}", p, data_length);
+                            continue;
                         }
                         
                         // 129-255 repeats the next byte 257-val times, e.g. 0xFE (254) gives 3
