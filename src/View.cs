@@ -712,11 +712,14 @@ public class View : Form
     }
 
 	/// <summary>
-	/// Shows the play icon on the Play/Pause button.
+	/// Shows the play icon on the Play/Pause button. From a player thread it is shown only while
+	/// that player is still the current one, so a player that Open or Replay has just replaced
+	/// does not reset the icon of the next.
 	/// </summary>
 	public void set_play_button()
 	{
-		if (!post(set_play_button))
+		Thread player = Thread.CurrentThread;
+		if (!post(delegate { if (player == backgroundThread) barItem[1].Image = myBitmap[2]; }))
 			barItem[1].Image = myBitmap[2];
 	}
 
