@@ -465,6 +465,8 @@ public class View : Form
 	    string file_ext = full.Substring(ext+1).ToLower();
 	    Console.WriteLine("Extension: {0}",file_ext);
 
+            // A file cut short makes its loader's reads throw; it then fails like any other file.
+            try {
             if (file_ext.Equals("pic")) {
                 timer.Reset();
                 timer.Start();
@@ -696,6 +698,9 @@ public class View : Form
                 } else {
 		    Console.WriteLine("Cannot play ANIM...");
                 }
+            }
+            } catch (IOException e) {
+                Console.WriteLine("Cannot read {0}: {1}", full, e.Message);
             }
 
             Console.WriteLine("Window : {0} x {1}",ClientSize.Width, ClientSize.Height);

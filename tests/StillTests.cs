@@ -153,5 +153,10 @@ public class StillTests
             Assert.Same(shown, v.pictureBox.Image);
             Assert.Equal(title, v.Text);
         }
+        // A file cut short is refused the same way.
+        foreach (string ext in new[] { "pic", "cvi", "iff", "anim", "fli", "cvc", "avi" }) {
+            Assert.False(v.open_media(file(ext, new Bin().s("FO"))));
+            Assert.Same(shown, v.pictureBox.Image);
+        }
     }
 }
