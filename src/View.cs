@@ -58,7 +58,7 @@ public class View : Form
     System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
     public View(string myfile)
     {
-	this.Text = "Melrefen Viewer " + prog_version;
+	this.Text = prog_name + " " + prog_version;
 	this.Text += " " + prog_author;
 	this.Text += " [" + prog_url + "]";
         this.FormClosed += new FormClosedEventHandler(Form1Close);
@@ -70,7 +70,6 @@ public class View : Form
         this.DragDrop += new DragEventHandler(Form1_DragDrop);
 
         // make a noise picture
-        int count_pixels = 0;
         for (int h=0;h<bimage.Height;h++) {
             for (int w=0;w<bimage.Width;w++) {
                 if (r.Next(10) > 5) {
@@ -78,13 +77,12 @@ public class View : Form
                 } else {
                     bimage.SetPixel(w, h, Color.White);
                 }
-                count_pixels += 1;
             }
         }
 
         pictureBox = new PictureBox();
         pictureBox.Image = bimage;
-        pictureBox.Size = new Size(320,200);
+        pictureBox.Size = bimage.Size;
         // This first position is overridden once the strips are built and the form is resized.
         pictureBox.Top = ((ClientSize.Height+25) - pictureBox.Height) >> 1;
         pictureBox.Left = (ClientSize.Width - pictureBox.Width) >> 1;
@@ -101,17 +99,17 @@ public class View : Form
 
         this.openToolStripMenuItem.Name = "openToolStripMenuItem";
         this.openToolStripMenuItem.Text = "Open...";
-        this.openToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Alt | Keys.O));
+        this.openToolStripMenuItem.ShortcutKeys = Keys.Alt | Keys.O;
         this.openToolStripMenuItem.Click += new System.EventHandler(this.actionPerformed);
 
         this.infoToolStripMenuItem.Name = "infoToolStripMenuItem";
         this.infoToolStripMenuItem.Text = "Information";
-        this.infoToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Alt | Keys.I));
+        this.infoToolStripMenuItem.ShortcutKeys = Keys.Alt | Keys.I;
         this.infoToolStripMenuItem.Click += new System.EventHandler(this.actionPerformed);
 
         this.quitToolStripMenuItem.Name = "quitToolStripMenuItem";
         this.quitToolStripMenuItem.Text = "Quit";
-        this.quitToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Control | Keys.Q));
+        this.quitToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.Q;
         this.quitToolStripMenuItem.Click += new System.EventHandler(this.actionPerformed);
 
         this.editToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
@@ -121,7 +119,7 @@ public class View : Form
 
         this.copyToolStripMenuItem.Name = "copyToolStripMenuItem";
         this.copyToolStripMenuItem.Text = "Copy";
-        this.copyToolStripMenuItem.ShortcutKeys = ((Keys)(Keys.Alt | Keys.C));
+        this.copyToolStripMenuItem.ShortcutKeys = Keys.Alt | Keys.C;
         this.copyToolStripMenuItem.Click += new System.EventHandler(this.actionPerformed);
 
         this.controlToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
@@ -488,8 +486,8 @@ public class View : Form
 		    info_w = pic.bmhd_w;
 		    info_h = pic.bmhd_h;
 		    info_d = pic.bmhd_d;
-		    info_type = "Melrefen PIC";
-		    info_comp = "Uncompressed 2bpp";
+		    info_type = Cypic.bmhd_type;
+		    info_comp = Cypic.bmhd_comp;
 		    info_frames = 0;
 		    info_fps = 0;
 		    info_time = timer.ElapsedMilliseconds;
@@ -517,7 +515,7 @@ public class View : Form
 		    info_w = qoi.bmhd_w;
 		    info_h = qoi.bmhd_h;
 		    info_d = qoi.bmhd_d;
-		    info_type = "Quite Okay Image (QOI)";
+		    info_type = Qoi.bmhd_type;
 		    info_comp = qoi.bmhd_comp_txt;
 		    info_frames = 0;
 		    info_fps = 0;
@@ -568,7 +566,7 @@ public class View : Form
 		    info_w = cvi.bmhd_w;
 		    info_h = cvi.bmhd_h;
 		    info_d = cvi.bmhd_d;
-		    info_type = "Melrefen Video Image";
+		    info_type = Cvd1.bmhd_type;
 		    info_comp = cvi.bmhd_comp;
 		    info_frames = 0;
 		    info_fps = 0;
@@ -593,7 +591,7 @@ public class View : Form
 		    info_w = pic.bmhd_w;
 		    info_h = pic.bmhd_h;
 		    info_d = pic.bmhd_d;
-		    info_type = "Amiga ILBM";
+		    info_type = Iff.bmhd_type;
 		    info_comp = pic.bmhd_comp_txt;
 		    info_frames = 0;
 		    info_fps = 0;
@@ -668,7 +666,7 @@ public class View : Form
 		    info_w = flic.bmhd_w;
 		    info_h = flic.bmhd_h;
 		    info_d = flic.bmhd_d;
-		    info_type = "FLI/FLC Animation";
+		    info_type = Flick.bmhd_type;
 		    info_frames = 0;
 		    info_fps = 0;
 		    barItem[1].Image = myBitmap[1];  // since becomes unpaused
@@ -690,7 +688,7 @@ public class View : Form
 		    info_w = anim.bmhd_w;
 		    info_h = anim.bmhd_h;
 		    info_d = anim.bmhd_d;
-		    info_type = "Amiga ILBM Animation";
+		    info_type = Anim.bmhd_type;
 		    info_comp = anim.bmhd_comp_txt;
 		    info_frames = 0;
 		    info_fps = 0;
