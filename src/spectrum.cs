@@ -12,9 +12,8 @@ public class Spectrum
     
     private void cydraw (byte[] ina)
     {
-        // Holds one palette index (0-15) per pixel of the 256x192 screen; 0xc000 is 49152 =
-        // 256*192, filled row by row.
-        int[] tmpbuf = new int[0xc000];
+        // Holds one palette index (0-15) per pixel of the 256x192 screen, filled row by row.
+        int[] tmpbuf = new int[bmhd_w * bmhd_h];
         
         int p = 0;
         int a = 0;
@@ -22,13 +21,13 @@ public class Spectrum
         // The bitmap is three 64-line thirds; inside a third the byte order runs pixel line within
         // cell, then cell row, then column, so rows must be placed by this nesting, not read
         // linearly.
-        foreach (int spec in new int[]{0, 64, 128})
+        foreach (int third in new int[]{0, 64, 128})
         {
             for (int c = 0; c<8; c++)
             {
                 // Start of character row c in this third; each inner pass b then covers one pixel
                 // line of the eight cell rows.
-                a = (c + spec) * bmhd_w;
+                a = (c + third) * bmhd_w;
                 for (int b = 0; b<8; b++)
                 {
                     for(int d = 0; d<32; d++)
@@ -46,7 +45,7 @@ public class Spectrum
                     }
                     // After 32 bytes (256 pixels) of one line, skip the other 7 lines of the cell
                     // row, since the next input byte belongs to the next cell row.
-                    a += 256 * 7;
+                    a += bmhd_w * 7;
                 }
             }
         }
@@ -55,17 +54,17 @@ public class Spectrum
         // 6912-byte file size that load checks.
         int j = 6144;
         
-        byte[] z80 = {0x00,0x00,0x00,0x00,0x00,0x00,
-                      0xD7,0x00,0xD7,0x00,0x00,0x00,
-                      0xD7,0x00,0xD7,0x00,0x00,0xD7,
-                      0x00,0x00,0x00,0xD7,0xD7,0x00,
-                      0xD7,0xD7,0x00,0x00,0xD7,0xD7,
-                      0xD7,0x00,0x00,0x00,0x00,0x00,
-                      0x00,0x00,0xFF,0x00,0xFF,0x00,
-                      0x00,0x00,0xFF,0x00,0xFF,0x00,
-                      0x00,0xFF,0x00,0x00,0x00,0xFF,
-                      0xFF,0x00,0xFF,0xFF,0x00,0x00,
-                      0xFF,0xFF,0xFF,0x00};
+        byte[] palette = {0x00,0x00,0x00,0x00,0x00,0x00,
+                          0xD7,0x00,0xD7,0x00,0x00,0x00,
+                          0xD7,0x00,0xD7,0x00,0x00,0xD7,
+                          0x00,0x00,0x00,0xD7,0xD7,0x00,
+                          0xD7,0xD7,0x00,0x00,0xD7,0xD7,
+                          0xD7,0x00,0x00,0x00,0x00,0x00,
+                          0x00,0x00,0xFF,0x00,0xFF,0x00,
+                          0x00,0x00,0xFF,0x00,0xFF,0x00,
+                          0x00,0xFF,0x00,0x00,0x00,0xFF,
+                          0xFF,0x00,0xFF,0xFF,0x00,0x00,
+                          0xFF,0xFF,0xFF,0x00};
         
         // attributes
         for (int c = 0; c < 24; c++)
@@ -79,11 +78,11 @@ public class Spectrum
                 int b = (ina[j] >> 6) & 1;
                 // Top-left pixel of the 8x8 cell at character row c, column d, e.g. c=1, d=2 gives
                 // 2048 + 16 = 2064.
-                int m = c * 256 * 8 + d * 8;
+                int m = c * bmhd_w * 8 + d * 8;
                 int z = m;
                 for (int q = 0; q < 8; q++)
                 {
-                    m = z + 256*q;
+                    m = z + bmhd_w*q;
                     for (int k = 0; k < 8; k++)
                     {
                         if (tmpbuf [m] == 1)
@@ -108,16 +107,16 @@ public class Spectrum
         
         p = 0;
         a = 0;
-        for(int x = 0; x < 192; x++)
+        for(int y = 0; y < bmhd_h; y++)
         {
-            for(int y = 0; y < 256; y++)
+            for(int x = 0; x < bmhd_w; x++)
             {
-                // Each palette entry in z80 is four bytes, read back to front as B, G, R.
+                // Each palette entry is four bytes, read back to front as B, G, R.
                 int q1 = tmpbuf [a] * 4;
                                 
-                rgb[p] = z80[q1 + 2];
-                rgb[p + 1] = z80[q1 + 1];
-                rgb[p + 2] = z80[q1];
+                rgb[p] = palette[q1 + 2];
+                rgb[p + 1] = palette[q1 + 1];
+                rgb[p + 2] = palette[q1];
                 // Pixel output is 4 bytes per pixel, blue first, fourth byte left zero.
                 rgb[p + 3] = 0x00;
                 p = p + 4;
@@ -138,7 +137,7 @@ public class Spectrum
             {
                 // Allocated before the size check, so rgb is replaced by a blank buffer even when
                 // the load then fails.
-                rgb = new byte[256*192*4];
+                rgb = new byte[bmhd_w*bmhd_h*4];
                 byte[] frame = System.IO.File.ReadAllBytes( fn );
                 if (frame.Length == 6912)
                 {
