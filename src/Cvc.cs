@@ -27,11 +27,11 @@ public class Cvc
 		{
 			using (System.IO.Stream sr = System.IO.File.OpenRead(fn))
 			{
-				byte []ribs = new byte[12];
-				sr.ReadExactly(ribs);
+				byte []header = new byte[12];
+				sr.ReadExactly(header);
 				
-				String yop = ""+(char)ribs[0]+(char)ribs[1]+(char)ribs[2]+(char)ribs[3];
-				if(yop=="cyvd")
+				String id = ""+(char)header[0]+(char)header[1]+(char)header[2]+(char)header[3];
+				if(id=="cyvd")
 				{
 					Console.WriteLine("Melrefen Video File");
 				}
@@ -41,11 +41,11 @@ public class Cvc
 					return (false);
 				}
 				
-				byte []ch1 = new byte[18];
-				sr.ReadExactly(ch1);
+				byte []vido_header = new byte[18];
+				sr.ReadExactly(vido_header);
 				
-				yop = ""+(char)ch1[0]+(char)ch1[1]+(char)ch1[2]+(char)ch1[3];
-				if(yop=="vido")
+				id = ""+(char)vido_header[0]+(char)vido_header[1]+(char)vido_header[2]+(char)vido_header[3];
+				if(id=="vido")
 				{
 					Console.WriteLine("Melrefen Video Header");
 				}
@@ -55,10 +55,10 @@ public class Cvc
 					return (false);
 				}
 				
-				bmhd_w = Utils.byte_swap(ch1[5], ch1[4]);
-				bmhd_h = Utils.byte_swap(ch1[7], ch1[6]);
-				bmhd_frames = Utils.swp(ch1[11], ch1[10], ch1[9], ch1[8]);
-				bmhd_fps = Utils.byte_swap(ch1[13], ch1[12]);
+				bmhd_w = Utils.byte_swap(vido_header[5], vido_header[4]);
+				bmhd_h = Utils.byte_swap(vido_header[7], vido_header[6]);
+				bmhd_frames = Utils.swp(vido_header[11], vido_header[10], vido_header[9], vido_header[8]);
+				bmhd_fps = Utils.byte_swap(vido_header[13], vido_header[12]);
 
 				Console.WriteLine("*Res: "+bmhd_w.ToString()+" x "+bmhd_h.ToString());
 				Console.WriteLine("*Frames: "+bmhd_frames.ToString()+" @ "+bmhd_fps.ToString()+" fps");
@@ -83,11 +83,11 @@ public class Cvc
 			{
 			using (System.IO.Stream sr = System.IO.File.OpenRead(fn))
 			{
-				byte []ribs = new byte[12];
-				sr.ReadExactly(ribs);
+				byte []header = new byte[12];
+				sr.ReadExactly(header);
 				
-				byte []ch1 = new byte[18];
-				sr.ReadExactly(ch1);
+				byte []vido_header = new byte[18];
+				sr.ReadExactly(vido_header);
 				
 				if(bmhd_fps == 0){bmhd_fps = 7; Console.WriteLine("FPS forced : "+bmhd_fps.ToString());}
 				
@@ -107,7 +107,7 @@ public class Cvc
 				byte []rles;
 				Bitmap finalbmp = new Bitmap(bmhd_w, bmhd_h);
 				Rectangle rect = new Rectangle(0, 0, finalbmp.Width, finalbmp.Height);					
-				int[]dmp1 = new int[bmhd_w*bmhd_h];
+				int[]pixels = new int[bmhd_w*bmhd_h];
 					
 				for(int i=0; i<bmhd_frames; i++)
 				{
@@ -147,10 +147,10 @@ public class Cvc
 					
 					if((CompressionType>=0)&&(CompressionType<=3))
 						pic.cydraw(decomp);
-					Array.Copy(pic.rgb, dmp1, pic.rgb.Length);
+					Array.Copy(pic.rgb, pixels, pic.rgb.Length);
 					BitmapData bd = finalbmp.LockBits(rect, ImageLockMode.ReadWrite, finalbmp.PixelFormat);
 					IntPtr whereto = bd.Scan0;
-					System.Runtime.InteropServices.Marshal.Copy(dmp1, 0, whereto, dmp1.Length);
+					System.Runtime.InteropServices.Marshal.Copy(pixels, 0, whereto, pixels.Length);
 					
 					finalbmp.UnlockBits(bd);
 

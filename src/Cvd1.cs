@@ -65,30 +65,30 @@ public class Cvd1
 		{	
 			using (System.IO.Stream sr = System.IO.File.OpenRead(fn))
 			{
-				byte []ribs = new byte[20];
-				sr.ReadExactly(ribs);
+				byte []header = new byte[20];
+				sr.ReadExactly(header);
 				
-				String yop = ""+(char)ribs[0]+(char)ribs[1]+(char)ribs[2]+(char)ribs[3];
-				if(yop!="cvim")
+				String id = ""+(char)header[0]+(char)header[1]+(char)header[2]+(char)header[3];
+				if(id!="cvim")
 				{
 					Console.WriteLine("Incorrect CVI header...");
 					return ok;
 				}
 				
-				bmhd_w = byte_swap(ribs[5], ribs[4]);
-				bmhd_h = byte_swap(ribs[7], ribs[6]);
+				bmhd_w = byte_swap(header[5], header[4]);
+				bmhd_h = byte_swap(header[7], header[6]);
 				rgb = new int[bmhd_w*bmhd_h];
 				
-				int encoding_used = byte_swap(ribs[13], ribs[12]);
+				int encoding_used = byte_swap(header[13], header[12]);
 				
 				Console.WriteLine("Res: "+bmhd_w.ToString()+" x "+bmhd_h.ToString());
 				byte []length_dict = new byte[4];
-				length_dict[0] = ribs[14];
-				length_dict[1] = ribs[15];
-				length_dict[2] = ribs[16];
-				length_dict[3] = ribs[17];
+				length_dict[0] = header[14];
+				length_dict[1] = header[15];
+				length_dict[2] = header[16];
+				length_dict[3] = header[17];
 				
-				int length_pack = byte_swap(ribs[19], ribs[18]);
+				int length_pack = byte_swap(header[19], header[18]);
 				
 				Console.WriteLine("Bytes: "+length_pack.ToString());
 				byte []pack = new byte[length_pack];

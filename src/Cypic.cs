@@ -53,11 +53,11 @@ public class Cypic
 		{	
 			using (System.IO.Stream sr = System.IO.File.OpenRead(fn))
 			{
-				byte []ribs = new byte[8];
-				sr.ReadExactly(ribs);			
+				byte []header = new byte[8];
+				sr.ReadExactly(header);			
 				
-				bmhd_w = ribs[2];
-				bmhd_h = ribs[3];
+				bmhd_w = header[2];
+				bmhd_h = header[3];
 
 				rgb = new int[bmhd_w*bmhd_h];
 
