@@ -34,7 +34,7 @@ public class Avi
 			bool mov = false;
 			string chunk;
 			string compress = "";
-			byte[] lookfor = new byte[4];
+			byte[] chunk_id = new byte[4];
 			int size = 0;
 			
 			//skip RIFF
@@ -45,8 +45,8 @@ public class Avi
 			do
 			{
 				//first 4 bytes are the chunk identifier
-				f1.ReadExactly(lookfor);
-				chunk = (""+(char)lookfor[0]+(char)lookfor[1]+(char)lookfor[2]+(char)lookfor[3]);
+				f1.ReadExactly(chunk_id);
+				chunk = (""+(char)chunk_id[0]+(char)chunk_id[1]+(char)chunk_id[2]+(char)chunk_id[3]);
 				
 				if(chunk.Equals("LIST"))
 				{
@@ -168,7 +168,7 @@ public class Avi
 				bool mov = false;
 				string chunk;
 				string compress = "";
-				byte[] lookfor = new byte[4];
+				byte[] chunk_id = new byte[4];
 				int size = 0;
 				
 				//skip RIFF
@@ -179,8 +179,8 @@ public class Avi
 				do
 				{
 					//first 4 bytes are the chunk identifier
-					f1.ReadExactly(lookfor);
-					chunk = (""+(char)lookfor[0]+(char)lookfor[1]+(char)lookfor[2]+(char)lookfor[3]);
+					f1.ReadExactly(chunk_id);
+					chunk = (""+(char)chunk_id[0]+(char)chunk_id[1]+(char)chunk_id[2]+(char)chunk_id[3]);
 					Console.WriteLine(chunk);
 					if(chunk.Equals("LIST"))
 					{
@@ -247,11 +247,11 @@ public class Avi
 
 									Console.WriteLine("  Format: ["+compress+"]");
 									
-									int pb_rate = Utils.swp(strm[20], strm[21], strm[22], strm[23]);
-									int ticks_sc = Utils.swp(strm[24], strm[25], strm[26], strm[27]);
+									int scale = Utils.swp(strm[20], strm[21], strm[22], strm[23]);
+									int rate = Utils.swp(strm[24], strm[25], strm[26], strm[27]);
 									
-									bmhd_fps = ticks_sc/Math.Max(pb_rate,1);
-									Console.WriteLine("  Rate: "+ticks_sc.ToString()+" / "+pb_rate.ToString()+" ["+bmhd_fps.ToString()+"]");
+									bmhd_fps = rate/Math.Max(scale,1);
+									Console.WriteLine("  Rate: "+rate.ToString()+" / "+scale.ToString()+" ["+bmhd_fps.ToString()+"]");
 								}
 								else
 								{
@@ -325,12 +325,12 @@ public class Avi
 				}
 				else
 				{
-					byte []h_buff = new byte[8];
+					byte []frame_header = new byte[8];
 					byte []pack = new byte[1];
-					Msvc o_msvc = new Msvc();
+					Msvc msvc = new Msvc();
 					
-					o_msvc.direct_init(bmhd_w, bmhd_h);
-					int[]dmp1 = new int[bmhd_w*bmhd_h];
+					msvc.direct_init(bmhd_w, bmhd_h);
+					int[]pixels = new int[bmhd_w*bmhd_h];
 					
 					Bitmap finalbmp = new Bitmap(bmhd_w, bmhd_h);
 					Rectangle rect = new Rectangle(0, 0, finalbmp.Width, finalbmp.Height);
@@ -340,14 +340,14 @@ public class Avi
 						//read 8 bytes
 						//first 4 bytes are chunk identifier
 						//next 4 bytes are size of the frame
-						f1.ReadExactly(h_buff);
-						size = Utils.swp(h_buff[4], h_buff[5], h_buff[6], h_buff[7]);
+						f1.ReadExactly(frame_header);
+						size = Utils.swp(frame_header[4], frame_header[5], frame_header[6], frame_header[7]);
 						if(!chunk_fits(f1, size))
 						{
 							Console.WriteLine("AVI : Bad frame size!");
 							break;
 						}
-						if(h_buff[2]!='d')
+						if(frame_header[2]!='d')
 						{
 							// audio and other chunks between the video frames are passed over
 							f1.Seek(size+(size&1), System.IO.SeekOrigin.Current);
@@ -378,21 +378,21 @@ public class Avi
 										cty = ((bmhd_h-1)-d)*stride;
 										for(int s=0; s<bmhd_w; s++)
 										{
-											dmp1[ctx]=-16777216+(pack[cty+2]<<16) + (pack[cty+1]<<8) + (pack[cty]);
+											pixels[ctx]=-16777216+(pack[cty+2]<<16) + (pack[cty+1]<<8) + (pack[cty]);
 											cty+=3;
 											ctx++;
 										}
 									}
 									break;
 								case 1:
-									o_msvc.decode_msvc(pack, dmp1, bmhd_w, bmhd_h);
+									msvc.decode_msvc(pack, pixels, bmhd_w, bmhd_h);
 									break;
 							}
 						
 							//set video frame.
 							BitmapData bd = finalbmp.LockBits(rect, ImageLockMode.ReadWrite, finalbmp.PixelFormat);
 							IntPtr whereto = bd.Scan0;
-							System.Runtime.InteropServices.Marshal.Copy(dmp1, 0, whereto, dmp1.Length);
+							System.Runtime.InteropServices.Marshal.Copy(pixels, 0, whereto, pixels.Length);
 							finalbmp.UnlockBits(bd);
 							frame.show_frame(finalbmp);
 						}
