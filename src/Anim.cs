@@ -33,7 +33,6 @@ public class Anim {
         int r, gr, bl;
         int r_old=0, gr_old=0, bl_old=0;
         int needed_bmhd = needed(width);
-        int iff_width = byte_width(width);
         
         for(int hh=0; hh<height; hh++) {
             b=offs;
@@ -291,7 +290,7 @@ public class Anim {
                             break;
                         default:
                             Console.WriteLine("Skipping Chunk! {0}",temp);
-                            byte[] buf3 = read_chunk(f, siz);
+                            read_chunk(f, siz);
                             break;
                     }
                     
@@ -318,15 +317,15 @@ public class Anim {
                 // Anim frames
                 int frame_num=-1;
                 int page=0;
-                byte[] ba1=new byte[0];
-                byte[] ba2=new byte[0];
-                Boolean egs=false;
+                byte[] page1=new byte[0];
+                byte[] page2=new byte[0];
+                Boolean extra_half=false;
 
-                Boolean still_processing;
+                Boolean finished;
                 do {
                     frame_num++;
 
-                    still_processing = false;
+                    finished = false;
                     byte[] temp_buf2=new byte[8];
                     byte[] buf=new byte[20];
                     Boolean frame_prcd = false;
@@ -348,18 +347,17 @@ public class Anim {
                             case "ANHD":
                                 byte[] data=new byte[40];
                                 fx.ReadExactly(data);
-                                int op = data[0];
-                                int period = siz3=Utils.swp(data[17],data[16],data[15],data[14]);
+                                int period = Utils.swp(data[17],data[16],data[15],data[14]);
                                 bmhd_fps=60/Math.Max(period,1);
                                 break;
                             case "DLTA":
                                 byte[] delta=read_chunk(fx, siz3);
                                 if(page==0) {
-                                    if(!decode_delta(delta,5,ba1))
+                                    if(!decode_delta(delta,5,page1))
                                         continue;
                                 }
                                 else {
-                                    if(!decode_delta(delta,5,ba2))
+                                    if(!decode_delta(delta,5,page2))
                                         continue;
                                 }
                                 frame_prcd=true;
@@ -386,15 +384,15 @@ public class Anim {
                                 Console.WriteLine("--> Mask  : {0}",masking);
                                 Console.WriteLine("--> Pic Bytes  : {0}",b);
                                 bmhd_d = planes;
-                                ba1=new byte[b];
-                                ba2=new byte[b];
+                                page1=new byte[b];
+                                page2=new byte[b];
                                 break;
                             case "BODY":
                                 Console.WriteLine("Loading BODY");
                                 Console.WriteLine("--> Size  : {0}",siz3);
                                 byte[] body=read_chunk(fx, siz3);
-                                if(decode_body(body,ba1,compress))
-                                    Array.Copy(ba1,ba2,ba1.Length);
+                                if(decode_body(body,page1,compress))
+                                    Array.Copy(page1,page2,page1.Length);
                                 frame_prcd=true;
                                 break;
                             case "CAMG":
@@ -405,7 +403,7 @@ public class Anim {
                                 int camg=Utils.swp(camg_d[3],camg_d[2],camg_d[1],camg_d[0]);
                                 if((camg&0x80)==0x80) {
                                     Console.WriteLine("--> Extra Half Bright");
-                                    egs=true;
+                                    extra_half=true;
                                     // a colour map read before this chunk gets its half-bright colours here
                                     for(int xx=0; xx<32; xx++) {
                                         my_rgb[32+xx].r=(my_rgb[xx].r>>1);
@@ -431,7 +429,7 @@ public class Anim {
                                     my_rgb[xx].b=cmap[pos+2];
                                     pos+=3;
                                 }
-                                if(egs) {
+                                if(extra_half) {
                                     pos=0;
                                     for(int xx=0; xx<numcolors && 32+xx<my_rgb.Length; xx++) {
                                         my_rgb[32+xx].r=(cmap[pos]>>1);
@@ -443,17 +441,17 @@ public class Anim {
                                 break;
                             default:
                                 Console.WriteLine("Unknown Chunk! {0}",temp);
-                                byte[] ck=read_chunk(fx, siz3);
+                                read_chunk(fx, siz3);
                                 break;
                         }
                     
                     } while (!frame_prcd);
                     
                     if(page==0) {
-                        cydraw(ba1,bmhd_w,bmhd_h,planes);
+                        cydraw(page1,bmhd_w,bmhd_h,planes);
                     }
                     else {
-                        cydraw(ba2,bmhd_w,bmhd_h,planes);
+                        cydraw(page2,bmhd_w,bmhd_h,planes);
                     }
                     page=1-page;
 
@@ -464,7 +462,7 @@ public class Anim {
                     pic.UnlockBits(bmpData);
                     frame.show_frame(pic);
                     do {
-                        System.Threading.Thread.Sleep((int)(1000/Math.Max(bmhd_fps,1)));
+                        System.Threading.Thread.Sleep(1000/Math.Max(bmhd_fps,1));
                         if(frame.stop_playback) {
                             Console.WriteLine("Stopping IFF ANIM Playback...");
                             break;
@@ -472,8 +470,8 @@ public class Anim {
                     } while(frame.pause_playback);
 
                     if(p_pos >= siz)
-                        still_processing=true;
-                } while(!still_processing && !frame.stop_playback);
+                        finished=true;
+                } while(!finished && !frame.stop_playback);
             }
             } catch(IOException e) {
                 // a file shorter than its chunks say ends playback here
