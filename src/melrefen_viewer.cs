@@ -25,10 +25,10 @@ public class Flick
 
 
 		if (File.Exists (fn)) {
-			using (var listData = File.OpenRead (fn)) {
+			using (var input = File.OpenRead (fn)) {
 
 				byte[] buf = new byte[128];
-				listData.ReadExactly (buf);
+				input.ReadExactly (buf);
 				int fl_type = Utils.byte_swap (buf [4], buf [5]);
 
 				// FLI SAME AS 0xAF11 i.e. type 1
@@ -90,17 +90,17 @@ public class Flick
 	{
 		try {
 			if (File.Exists (fn)) {
-				using var listData = File.OpenRead (fn);
+				using var input = File.OpenRead (fn);
 
-				byte[] line = new byte[128];
-				listData.ReadExactly (line);
+				byte[] header = new byte[128];
+				input.ReadExactly (header);
 
 				// bits
-				int depth = Utils.byte_swap (line [12], line [13]);
+				int depth = Utils.byte_swap (header [12], header [13]);
 
 				Console.WriteLine ("Res: " + bmhd_w + " x " + bmhd_h + " x " + depth);
-				int[,] rgb_colors = new int[bmhd_w, bmhd_h];
-				bmhd_frames = Utils.byte_swap (line [6], line [7]);
+				int[,] indices = new int[bmhd_w, bmhd_h];
+				bmhd_frames = Utils.byte_swap (header [6], header [7]);
 				Console.WriteLine ("Frames: " + bmhd_frames + " @ " + bmhd_fps + " fps");
 
 				frame.info_w = bmhd_w;
@@ -110,42 +110,41 @@ public class Flick
 				frame.info_frames = bmhd_frames;
 				frame.info_fps = bmhd_fps;
 
-				byte[] fleap = new byte[16];
-				int size;
+				byte[] frame_header = new byte[16];
+				int pos;
 				bool refresh = false;
-				byte[] fc_data = new byte[6];
-				byte[] fc_key = new byte[1];
+				byte[] chunk_header = new byte[6];
+				byte[] chunk_data = new byte[1];
 
-				int x, y, j, k, size2;
-				int[] oImg = new int[bmhd_w * bmhd_h];
+				int x, y, j, k, count;
+				int[] pixels = new int[bmhd_w * bmhd_h];
 				System.Drawing.Bitmap bmp = new System.Drawing.Bitmap (bmhd_w, bmhd_h);
 				System.Drawing.Rectangle bmp_r = new System.Drawing.Rectangle (0, 0,
 				                                                              bmp.Width, bmp.Height);
 				int[] cmap = new int[256];
 
 				for (int f = 0; f < bmhd_frames; f++) {
-					listData.ReadExactly (fleap);
+					input.ReadExactly (frame_header);
 
-					int check = Utils.byte_swap (fleap [4], fleap [5]);
-					int frame_chnk = Utils.byte_swap (fleap [6], fleap [7]);
+					int chunks = Utils.byte_swap (frame_header [6], frame_header [7]);
 					refresh = false;
 
-					for (int a = 0; a < frame_chnk; a++) {
-						listData.ReadExactly (fc_data);
+					for (int a = 0; a < chunks; a++) {
+						input.ReadExactly (chunk_header);
 
-						int frame_size = Utils.swp (fc_data [0], fc_data [1], fc_data [2], fc_data [3]);
-						int fctype = Utils.byte_swap (fc_data [4], fc_data [5]);
+						int chunk_size = Utils.swp (chunk_header [0], chunk_header [1], chunk_header [2], chunk_header [3]);
+						int chunk_type = Utils.byte_swap (chunk_header [4], chunk_header [5]);
 						refresh = false;
 
-						if (frame_size < 6 || frame_size - 6 > listData.Length - listData.Position) {
-							throw new EndOfStreamException ("FLC chunk size " + frame_size + " does not fit the file");
+						if (chunk_size < 6 || chunk_size - 6 > input.Length - input.Position) {
+							throw new EndOfStreamException ("FLC chunk size " + chunk_size + " does not fit the file");
 						}
 
-						switch (fctype) {
+						switch (chunk_type) {
 						case 11:
-							long cm_end = listData.Position + frame_size - 6;
+							long cm_end = input.Position + chunk_size - 6;
 							byte[] cmcol = new byte[4];
-							listData.ReadExactly (cmcol);
+							input.ReadExactly (cmcol);
 
 							// Each packet skips cmcol [2] entries, then sets cmcol [3] of them.
 							int cm_first = 0;
@@ -160,24 +159,24 @@ public class Flick
 									cmcount += 256;
 								}
 
-								fc_key = new byte[cmcount * 3];
-								listData.ReadExactly (fc_key);
+								chunk_data = new byte[cmcount * 3];
+								input.ReadExactly (chunk_data);
 
 								int mapbyte = 0;
 								for (int cmap_col = 0; cmap_col < cmcount; cmap_col++) {
-									int tred = fc_key [mapbyte];
+									int tred = chunk_data [mapbyte];
 
 									if (tred < 0) {
 										tred += 256;
 									}
 
-									int tgrn = fc_key [mapbyte + 1];
+									int tgrn = chunk_data [mapbyte + 1];
 
 									if (tgrn < 0) {
 										tgrn += 256;
 									}
 
-									int tblu = fc_key [mapbyte + 2];
+									int tblu = chunk_data [mapbyte + 2];
 
 									if (tblu < 0) {
 										tblu += 256;
@@ -192,63 +191,63 @@ public class Flick
 
 								cm_first += cmcount;
 								if (packet > 1) {
-									listData.ReadExactly (cmcol, 2, 2);
+									input.ReadExactly (cmcol, 2, 2);
 								}
 							}
-							listData.Seek (cm_end, SeekOrigin.Begin);
+							input.Seek (cm_end, SeekOrigin.Begin);
 							break;
 
 						case 12:
-							fc_key = new byte[frame_size - 6];
-							listData.ReadExactly (fc_key);
+							chunk_data = new byte[chunk_size - 6];
+							input.ReadExactly (chunk_data);
 
-							if (fc_key.Length < 4) {
+							if (chunk_data.Length < 4) {
 								throw new EndOfStreamException ("FLC delta chunk is too short");
 							}
 
-							var ltop = Utils.byte_swap (fc_key [0], fc_key [1]);
-							var llines = Utils.byte_swap (fc_key [2], fc_key [3]);
-							size = 4;
+							var ltop = Utils.byte_swap (chunk_data [0], chunk_data [1]);
+							var llines = Utils.byte_swap (chunk_data [2], chunk_data [3]);
+							pos = 4;
 
 							for (y = ltop; y < ltop + llines; y++) {
 								x = 0;
-								int pack_count = chunk_byte (fc_key, ref size);
+								int pack_count = chunk_byte (chunk_data, ref pos);
 
 								if (pack_count < 0) {
 									pack_count += 256;
 								}
 
 								for (j = 0; j < pack_count; j++) {
-									int toskip = chunk_byte (fc_key, ref size);
+									int toskip = chunk_byte (chunk_data, ref pos);
 
 									if (toskip < 0) {
 										toskip += 256;
 									}
 
 									x += toskip;
-									size2 = (sbyte)chunk_byte (fc_key, ref size);
+									count = (sbyte)chunk_byte (chunk_data, ref pos);
 
-									if (size2 > 0) {
-										for (k = 0; k < size2; k++) {
-											int index = chunk_byte (fc_key, ref size);
+									if (count > 0) {
+										for (k = 0; k < count; k++) {
+											int index = chunk_byte (chunk_data, ref pos);
 
 											if (index < 0) {
 												index += 256;
 											}
 
-											put_index (rgb_colors, x, y, index);
+											put_index (indices, x, y, index);
 											x++;
 										}
-									} else if (size2 < 0) {
-										size2 = -size2;
-										int index = chunk_byte (fc_key, ref size);
+									} else if (count < 0) {
+										count = -count;
+										int index = chunk_byte (chunk_data, ref pos);
 
 										if (index < 0) {
 											index += 256;
 										}
 
-										for (k = 0; k < size2; k++) {
-											put_index (rgb_colors, x, y, index);
+										for (k = 0; k < count; k++) {
+											put_index (indices, x, y, index);
 											x++;
 										}
 									}
@@ -259,9 +258,9 @@ public class Flick
 							break;
 
 						case 4:
-							long cols_end = listData.Position + frame_size - 6;
+							long cols_end = input.Position + chunk_size - 6;
 							byte[] cols = new byte[4];
-							listData.ReadExactly (cols);
+							input.ReadExactly (cols);
 
 							int cols_first = 0;
 							for (int packet = Utils.byte_swap (cols [0], cols [1]); packet > 0; packet--) {
@@ -276,24 +275,24 @@ public class Flick
 									ncols += 256;
 								}
 
-								fc_key = new byte[ncols * 3];
-								listData.ReadExactly (fc_key);
+								chunk_data = new byte[ncols * 3];
+								input.ReadExactly (chunk_data);
 
 								int byi = 0;
 								for (int a1 = 0; a1 < ncols; a1++) {
-									int tr = fc_key [byi];
+									int tr = chunk_data [byi];
 
 									if (tr < 0) {
 										tr += 256;
 									}
 
-									int tg = fc_key [byi + 1];
+									int tg = chunk_data [byi + 1];
 
 									if (tg < 0) {
 										tg += 256;
 									}
 
-									int tb = fc_key [byi + 2];
+									int tb = chunk_data [byi + 2];
 
 									if (tb < 0) {
 										tb += 256;
@@ -305,45 +304,45 @@ public class Flick
 
 								cols_first += ncols;
 								if (packet > 1) {
-									listData.ReadExactly (cols, 2, 2);
+									input.ReadExactly (cols, 2, 2);
 								}
 							}
-							listData.Seek (cols_end, SeekOrigin.Begin);
+							input.Seek (cols_end, SeekOrigin.Begin);
 							break;
 
 						case 15:
-							fc_key = new byte[frame_size - 6];
-							listData.ReadExactly (fc_key);
-							size = 0;
+							chunk_data = new byte[chunk_size - 6];
+							input.ReadExactly (chunk_data);
+							pos = 0;
 
 							for (y = 0; y < bmhd_h; y++) {
 								x = 0;
-								_ = chunk_byte (fc_key, ref size);
+								_ = chunk_byte (chunk_data, ref pos);
 								do {
-									size2 = (sbyte)chunk_byte (fc_key, ref size);
+									count = (sbyte)chunk_byte (chunk_data, ref pos);
 
-									if (size2 > 0) {
-										int index = chunk_byte (fc_key, ref size);
+									if (count > 0) {
+										int index = chunk_byte (chunk_data, ref pos);
 
 										if (index < 0) {
 											index += 256;
 										}
 
-										for (k = 0; k < size2; k++) {
-											put_index (rgb_colors, x, y, index);
+										for (k = 0; k < count; k++) {
+											put_index (indices, x, y, index);
 											x++;
 										}
 									} else {
-										size2 = -size2;
+										count = -count;
 
-										for (k = 0; k < size2; k++) {
-											int index = chunk_byte (fc_key, ref size);
+										for (k = 0; k < count; k++) {
+											int index = chunk_byte (chunk_data, ref pos);
 
 											if (index < 0) {
 												index += 256;
 											}
 
-											put_index (rgb_colors, x, y, index);
+											put_index (indices, x, y, index);
 											x++;
 										}
 									}
@@ -355,19 +354,19 @@ public class Flick
 
 						case 16:
 							// byte
-							fc_key = new byte[frame_size - 6];
-							listData.ReadExactly (fc_key);
-							size = 0;
+							chunk_data = new byte[chunk_size - 6];
+							input.ReadExactly (chunk_data);
+							pos = 0;
 
 							for (y = 0; y < bmhd_h; y++) {
 								for (x = 0; x < bmhd_w; x++) {
-									int index = chunk_byte (fc_key, ref size);
+									int index = chunk_byte (chunk_data, ref pos);
 
 									if (index < 0) {
 										index += 256;
 									}
 
-									rgb_colors [x, y] = index;
+									indices [x, y] = index;
 								}
 							}
 
@@ -378,41 +377,41 @@ public class Flick
 							// word delta: each line starts with words that skip lines (0xC000) or set
 							// the last pixel (0x8000), then a packet count; each packet skips columns
 							// and copies (count > 0) or repeats (count < 0) pixel pairs
-							fc_key = new byte[frame_size - 6];
-							listData.ReadExactly (fc_key);
-							size = 0;
-							int dl_lines = Utils.byte_swap (chunk_byte (fc_key, ref size), chunk_byte (fc_key, ref size));
+							chunk_data = new byte[chunk_size - 6];
+							input.ReadExactly (chunk_data);
+							pos = 0;
+							int dl_lines = Utils.byte_swap (chunk_byte (chunk_data, ref pos), chunk_byte (chunk_data, ref pos));
 							y = 0;
 
 							for (int dl = 0; dl < dl_lines; dl++) {
 								int word;
 								do {
-									word = Utils.byte_swap (chunk_byte (fc_key, ref size), chunk_byte (fc_key, ref size));
+									word = Utils.byte_swap (chunk_byte (chunk_data, ref pos), chunk_byte (chunk_data, ref pos));
 
 									if ((word & 0xC000) == 0xC000) {
 										y += 0x10000 - word;
 									} else if ((word & 0xC000) == 0x8000) {
-										put_index (rgb_colors, bmhd_w - 1, y, word & 0xFF);
+										put_index (indices, bmhd_w - 1, y, word & 0xFF);
 									}
 								} while ((word & 0x8000) != 0);
 
 								x = 0;
 								for (j = 0; j < word; j++) {
-									x += chunk_byte (fc_key, ref size);
-									size2 = (sbyte)chunk_byte (fc_key, ref size);
+									x += chunk_byte (chunk_data, ref pos);
+									count = (sbyte)chunk_byte (chunk_data, ref pos);
 
-									if (size2 > 0) {
-										for (k = 0; k < size2 * 2; k++) {
-											put_index (rgb_colors, x, y, chunk_byte (fc_key, ref size));
+									if (count > 0) {
+										for (k = 0; k < count * 2; k++) {
+											put_index (indices, x, y, chunk_byte (chunk_data, ref pos));
 											x++;
 										}
-									} else if (size2 < 0) {
-										int lo = chunk_byte (fc_key, ref size);
-										int hi = chunk_byte (fc_key, ref size);
+									} else if (count < 0) {
+										int lo = chunk_byte (chunk_data, ref pos);
+										int hi = chunk_byte (chunk_data, ref pos);
 
-										for (k = 0; k < -size2; k++) {
-											put_index (rgb_colors, x, y, lo);
-											put_index (rgb_colors, x + 1, y, hi);
+										for (k = 0; k < -count; k++) {
+											put_index (indices, x, y, lo);
+											put_index (indices, x + 1, y, hi);
 											x += 2;
 										}
 									}
@@ -426,30 +425,30 @@ public class Flick
 						case 13:
 						case 14:
 						default:
-							Console.WriteLine (fctype + ". Unknown Chunk [" + frame_size + "]");
+							Console.WriteLine (chunk_type + ". Unknown Chunk [" + chunk_size + "]");
 							// skip
-							listData.Seek (frame_size - 6, SeekOrigin.Current);
+							input.Seek (chunk_size - 6, SeekOrigin.Current);
 							break;
 						}
 					}
 
 					if (refresh) {
-						size = 0;
+						pos = 0;
 
 						// upack pixels
 						for (y = 0; y < bmhd_h; y++) {
 							for (x = 0; x < bmhd_w; x++) {
-								int index = rgb_colors [x, y];
+								int index = indices [x, y];
 								int pix = cmap [index];
-								oImg [size] = pix;
-								size++;
+								pixels [pos] = pix;
+								pos++;
 							}
 						}
 
 						System.Drawing.Imaging.BitmapData bmp_data = bmp.LockBits (bmp_r,
 						                                                          System.Drawing.Imaging.ImageLockMode.ReadWrite, bmp.PixelFormat);
 						IntPtr bmp_p = bmp_data.Scan0;
-						Marshal.Copy (oImg, 0, bmp_p, oImg.Length);
+						Marshal.Copy (pixels, 0, bmp_p, pixels.Length);
 						bmp.UnlockBits (bmp_data);
 						frame.show_frame (bmp);
 					}
@@ -469,7 +468,7 @@ public class Flick
 				}
 
 				frame.set_play_button();
-				listData.Close ();
+				input.Close ();
 			}
 		} catch (IOException e) {
 			Console.WriteLine ("FLC : Problem loading the file!");
@@ -506,13 +505,13 @@ public class Iff
 	private void cydraw (byte[] from, int width, int height, int planes, int mask_planes)
 	{
 		int n = 0, i, j;
-		int r, g, b, cnt, cur, but_width;
+		int r, g, b, cnt, cur, needed_bytes;
 		int[] pixbuf = new int[8];
 		int[] pixbufg = new int[8];
 		int[] pixbufb = new int[8];
 
 		n = 0;
-		but_width = needed (width);
+		needed_bytes = needed (width);
 		byte_width (width);
 
 		for (int row = 0; row < height; row++) {
@@ -523,7 +522,7 @@ public class Iff
 			int lg = 0;
 			int lb = 0;
 
-			for (j = 0; j < but_width; j++) {
+			for (j = 0; j < needed_bytes; j++) {
 				Array.Clear (pixbuf, 0, pixbuf.Length);
 				Array.Clear (pixbufg, 0, pixbufg.Length);
 				Array.Clear (pixbufb, 0, pixbufb.Length);
@@ -549,7 +548,7 @@ public class Iff
 						pixbuf [5] += (pl_2 << i);
 						pixbuf [6] += (pl_1 << i);
 						pixbuf [7] += (pl_0 << i);
-						cnt += but_width;
+						cnt += needed_bytes;
 					}
 				} else {
 					for (i = 0; i < 8; i++) {
@@ -569,7 +568,7 @@ public class Iff
 						pixbuf [5] += (pl_2 << i);
 						pixbuf [6] += (pl_1 << i);
 						pixbuf [7] += (pl_0 << i);
-						cnt += but_width;
+						cnt += needed_bytes;
 					}
 
 					for (i = 8; i < 16; i++) {
@@ -589,7 +588,7 @@ public class Iff
 						pixbufg [5] += (pl_2 << i - 8);
 						pixbufg [6] += (pl_1 << i - 8);
 						pixbufg [7] += (pl_0 << i - 8);
-						cnt += but_width;
+						cnt += needed_bytes;
 					}
 
 					for (i = 16; i < 24; i++) {
@@ -609,7 +608,7 @@ public class Iff
 						pixbufb [5] += (pl_2 << i - 16);
 						pixbufb [6] += (pl_1 << i - 16);
 						pixbufb [7] += (pl_0 << i - 16);
-						cnt += but_width;
+						cnt += needed_bytes;
 					}
 				}
 
@@ -695,7 +694,7 @@ public class Iff
 			}
 
 			// at least one byte, and a mask plane follows the image planes of each row
-			n += (but_width * (planes + mask_planes));
+			n += (needed_bytes * (planes + mask_planes));
 		}
 	}
 
@@ -734,17 +733,17 @@ public class Iff
 
 		if (File.Exists (fn)) {
 			// read the file
-			using (var listData = File.OpenRead (fn)) {
-				byte[] head = new byte[12], key, line = new byte[8];
-				listData.ReadExactly (head);
+			using (var input = File.OpenRead (fn)) {
+				byte[] head = new byte[12], chunk_data, chunk_header = new byte[8];
+				input.ReadExactly (head);
 
-				string mid;
-				mid = "" + (char)head [8] + (char)head [9] + (char)head [10] + (char)head [11];
+				string form_type;
+				form_type = "" + (char)head [8] + (char)head [9] + (char)head [10] + (char)head [11];
 
-				if (mid == "ILBM") {
+				if (form_type == "ILBM") {
 					Console.WriteLine ("Amiga IFF Image");
 				} else {
-					Console.WriteLine ("Not IFF Image! ID {0}", mid);
+					Console.WriteLine ("Not IFF Image! ID {0}", form_type);
 					return false;
 				}
 
@@ -752,31 +751,31 @@ public class Iff
 
 				bool extra_half = false;
 			
-				line = new byte[8];
-				byte[] bmhd_key = new byte[20];
-				key = new byte[0];
-				int siz1 = 0, siz = 0, loadin = 0, comp = 0, mask = 0, planes = 0;
+				chunk_header = new byte[8];
+				byte[] bmhd = new byte[20];
+				chunk_data = new byte[0];
+				int pic_bytes = 0, siz = 0, body_size = 0, comp = 0, mask = 0, planes = 0;
 				bool body = false;
 
 				do {
-					listData.ReadExactly (line);
+					input.ReadExactly (chunk_header);
 					string chnk;
-					chnk = "" + (char)line [0] + (char)line [1] + (char)line [2] + (char)line [3];
-					siz = Utils.swp (line [7], line [6], line [5], line [4]);
+					chnk = "" + (char)chunk_header [0] + (char)chunk_header [1] + (char)chunk_header [2] + (char)chunk_header [3];
+					siz = Utils.swp (chunk_header [7], chunk_header [6], chunk_header [5], chunk_header [4]);
 
-					if (siz < 0 || siz > listData.Length - listData.Position) {
+					if (siz < 0 || siz > input.Length - input.Position) {
 						Console.WriteLine ("Chunk {0} size {1} does not fit the file!", chnk, siz);
 						return false;
 					}
 
 					switch (chnk) {
 					case "BMHD":
-						listData.ReadExactly (bmhd_key);
-						bmhd_w = Utils.byte_swap (bmhd_key [1], bmhd_key [0]);
-						bmhd_h = Utils.byte_swap (bmhd_key [3], bmhd_key [2]);
-						planes = bmhd_key [8];
-						mask = bmhd_key [9];
-						comp = bmhd_key [10];
+						input.ReadExactly (bmhd);
+						bmhd_w = Utils.byte_swap (bmhd [1], bmhd [0]);
+						bmhd_h = Utils.byte_swap (bmhd [3], bmhd [2]);
+						planes = bmhd [8];
+						mask = bmhd [9];
+						comp = bmhd [10];
 
 						if ((long)bmhd_w * bmhd_h > int.MaxValue || (long)needed (bmhd_w) * bmhd_h * (planes + (mask == 1 ? 1 : 0)) > int.MaxValue) {
 							Console.WriteLine ("Image dimensions are too large! {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
@@ -784,7 +783,7 @@ public class Iff
 						}
 
 						rgb = new int[bmhd_w * bmhd_h];
-						siz1 = needed (bmhd_w) * bmhd_h * (planes + (mask == 1 ? 1 : 0));
+						pic_bytes = needed (bmhd_w) * bmhd_h * (planes + (mask == 1 ? 1 : 0));
 						Console.WriteLine ("Loading Bitmap Header");
 						Console.WriteLine ("--> Size  : {0}", siz);
 						Console.WriteLine ("--> Dimensions  : {0} x {1} x {2}", bmhd_w, bmhd_h, planes);
@@ -795,7 +794,7 @@ public class Iff
 						}
 
 						Console.WriteLine ("--> Mask  : {0}", mask);
-						Console.WriteLine ("--> Pic Bytes  : {0}", siz1);
+						Console.WriteLine ("--> Pic Bytes  : {0}", pic_bytes);
 						bmhd_d = planes;
 						break;
 
@@ -803,10 +802,10 @@ public class Iff
 						Console.WriteLine ("Loading CAMG");
 						Console.WriteLine ("--> Size  : {0}", siz);
 						byte[] data = new byte[4];
-						listData.ReadExactly (data);
-						int md = Utils.swp (data [3], data [2], data [1], data [0]);
+						input.ReadExactly (data);
+						int camg = Utils.swp (data [3], data [2], data [1], data [0]);
 
-						if ((md & 128) == 128) {
+						if ((camg & 128) == 128) {
 							Console.WriteLine ("--> Extra Half Bright (EHB)");
 							extra_half = true;
 
@@ -818,7 +817,7 @@ public class Iff
 							}
 						}
 					
-						if ((md & 2048) == 2048) {
+						if ((camg & 2048) == 2048) {
 							Console.WriteLine ("--> Hold And Modify (HAM)");
 							HAM = true;
 						}
@@ -830,14 +829,14 @@ public class Iff
 						Console.WriteLine ("--> Size  : {0}", siz);
 						int ncolor = Math.Min (siz / 3, my_rgb.Length);
 						Console.WriteLine ("--> Colours  : {0}", ncolor);
-						key = new byte[siz];
-						listData.ReadExactly (key);
+						chunk_data = new byte[siz];
+						input.ReadExactly (chunk_data);
 						int x = 0;
 					
 						for (int i = 0; i < ncolor; i++) {
-							my_rgb [i].r = key [x];
-							my_rgb [i].g = key [x + 1];
-							my_rgb [i].b = key [x + 2];
+							my_rgb [i].r = chunk_data [x];
+							my_rgb [i].g = chunk_data [x + 1];
+							my_rgb [i].b = chunk_data [x + 2];
 							x += 3;
 						}
 					
@@ -845,9 +844,9 @@ public class Iff
 							x = 0;
 						
 							for (int i = 0; i < ncolor && 32 + i < my_rgb.Length; i++) {
-								my_rgb [32 + i].r = key [x] >> 1;
-								my_rgb [32 + i].g = key [x + 1] >> 1;
-								my_rgb [32 + i].b = key [x + 2] >> 1;
+								my_rgb [32 + i].r = chunk_data [x] >> 1;
+								my_rgb [32 + i].g = chunk_data [x + 1] >> 1;
+								my_rgb [32 + i].b = chunk_data [x + 2] >> 1;
 								x += 3;
 							}
 						}
@@ -857,33 +856,33 @@ public class Iff
 					case "BODY":
 						Console.WriteLine ("Loading BODY");
 						Console.WriteLine ("--> Size  : {0}", siz);
-						loadin = siz;
+						body_size = siz;
 
-						key = new byte[loadin];
-						listData.ReadExactly (key);
+						chunk_data = new byte[body_size];
+						input.ReadExactly (chunk_data);
 						body = true;
 						break;
 
 					default:
 						Console.WriteLine ("Unknown Chunk! {0}", chnk);
 						byte[] skip = new byte[siz];
-						listData.ReadExactly (skip);
+						input.ReadExactly (skip);
 						break;
 					}
 
 					// chunks of odd size are padded to an even length
-					listData.Seek (siz & 1, SeekOrigin.Current);
+					input.Seek (siz & 1, SeekOrigin.Current);
 				
 				} while (!body);
 
-				listData.Close ();
+				input.Close ();
 			
-				byte[] pic = new byte[siz1];
+				byte[] pic = new byte[pic_bytes];
 			
 				switch (comp) {
 				case 0:
 					Console.WriteLine ("Not compressed!");
-					System.Array.Copy (key, pic, Math.Min (key.Length, pic.Length));
+					System.Array.Copy (chunk_data, pic, Math.Min (chunk_data.Length, pic.Length));
 					ok = true;
 					break;
 				
@@ -894,28 +893,28 @@ public class Iff
 					int rcnt = 0;
 
 					do {
-						int m = key [cnt];
+						int m = chunk_data [cnt];
 						if (m < 0) {
 							m += 256;
 						}
 
 						cnt++;
 						
-						if (cnt < loadin) {
+						if (cnt < body_size) {
 							if (m >= 0 & m <= 127) {
-								for (int i = 0; i < m + 1 && cnt < loadin && rcnt < pic.Length; i++) {
-									pic [rcnt] = key [cnt];
+								for (int i = 0; i < m + 1 && cnt < body_size && rcnt < pic.Length; i++) {
+									pic [rcnt] = chunk_data [cnt];
 									cnt++;
 									rcnt++;
 								}
 							}
 												
 							if (m == 128) {
-								Console.WriteLine("No-op byte found! {0} / {1}", cnt, loadin);
+								Console.WriteLine("No-op byte found! {0} / {1}", cnt, body_size);
 							}
 
 							if (m > 128) {
-								byte data = key [cnt];
+								byte data = chunk_data [cnt];
 								cnt++;
 
 								for (int i = 0; i < 255 - m + 2 && rcnt < pic.Length; i++) {
@@ -924,12 +923,12 @@ public class Iff
 								}
 							}
 						} else {
-							Console.WriteLine("Exit due to size {0} / {1}", cnt, loadin);
+							Console.WriteLine("Exit due to size {0} / {1}", cnt, body_size);
 							done = true;
 						}
-					} while (cnt < loadin && done == false);
+					} while (cnt < body_size && done == false);
 
-					Console.WriteLine ("Uncompressed bytes {0} should be near {1}", rcnt, siz1);
+					Console.WriteLine ("Uncompressed bytes {0} should be near {1}", rcnt, pic_bytes);
 					ok = true;
 					break;
 				
