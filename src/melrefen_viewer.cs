@@ -974,12 +974,12 @@ public class Msvc
 		return bytes1 + (bytes2 << 8);
 	}//bytes_to_int
 
-	private int gbyte (int col)
+	private int to_argb (int col)
 	{
-		int _a = (col & 0x7c00) >> 7;
-		int _b = (col & 0x03e0) >> 2;
-		int _c = (col & 0x001f) << 3;
-		return (-16777216) + (_a << 16) + (_b << 8) + ((_c) & 255);
+		int r = (col & 0x7c00) >> 7;
+		int g = (col & 0x03e0) >> 2;
+		int b = (col & 0x001f) << 3;
+		return (-16777216) + (r << 16) + (g << 8) + ((b) & 255);
 	}
 
 	private void cram8c1 (int[] rgb, int off, int clr, int rdec)
@@ -995,8 +995,8 @@ public class Msvc
 
 	private void cram8c2 (int[] rgb, int off, byte flag, int cA, int cB, int rdec)
 	{
-		int c0 = gbyte (cB);
-		int c1 = gbyte (cA);
+		int c0 = to_argb (cB);
+		int c1 = to_argb (cA);
 		rgb [off] = (flag & 0x01) == 0x01 ? c0 : c1;
 		rgb [off + 1] = (flag & 0x02) == 0x02 ? c0 : c1;
 		rgb [off + 2] = (flag & 0x04) == 0x04 ? c0 : c1;
@@ -1010,10 +1010,10 @@ public class Msvc
 
 	private void cram8c4 (int[] rgb, int off, byte flag, int cA0, int cA1, int cB0, int cB1, int rowDec)
 	{
-		int c0 = gbyte (cA0);
-		int c1 = gbyte (cA1);
-		int c2 = gbyte (cB0);
-		int c3 = gbyte (cB1);
+		int c0 = to_argb (cA0);
+		int c1 = to_argb (cA1);
+		int c2 = to_argb (cB0);
+		int c3 = to_argb (cB1);
 		rgb [off] = (flag & 0x01) == 0x01 ? c2 : c0;
 		rgb [off + 1] = (flag & 0x02) == 0x02 ? c2 : c0;
 		rgb [off + 2] = (flag & 0x04) == 0x04 ? c3 : c1;
@@ -1116,7 +1116,7 @@ public class Msvc
 				t_in += 4;
 			} else {
 				col = ((b1) << 8) + b0;
-				int colour = gbyte (col);
+				int colour = to_argb (col);
 				off = (y - 3) * width + x;
 				if (block_fits (to, x, y, width)) {
 					cram8c1 (to, off, colour, width);
@@ -1178,10 +1178,10 @@ public class Qoi
 				Console.WriteLine ("--> File Size {0}", input.Length);
 				Console.WriteLine ("--> Dimensions  : {0} x {1}", qw, qh);
 				Console.WriteLine ("--> Depth  : {0} bit", ch * 8);
-				string mid;
-				mid = "" + (char)input [0] + (char)input [1] + (char)input [2] + (char)input [3];
+				string magic;
+				magic = "" + (char)input [0] + (char)input [1] + (char)input [2] + (char)input [3];
 
-				if (mid != "qoif") {
+				if (magic != "qoif") {
 					Console.WriteLine ("This does not look like a valid QOI file...");
 					bmhd_comp_txt = "Invalid QOI header";
 					return false;
@@ -1209,9 +1209,9 @@ public class Qoi
 				do {
 					int run = 0;
 					bool set_pixel = false;
-					byte num = input [ni++];
+					byte tag = input [ni++];
 
-					switch (num) {
+					switch (tag) {
 					case 254:
 						px.r = input [ni++];
 						px.g = input [ni++];
@@ -1229,13 +1229,13 @@ public class Qoi
 					}
 
 					if (!set_pixel) {
-						byte reset = num;
-						num = (byte)((num & 0xc0) >> 6);
+						byte tag_byte = tag;
+						tag = (byte)((tag & 0xc0) >> 6);
 						int index = 0;
 
-						switch (num) {
+						switch (tag) {
 						case 0:
-							index = reset & 0x3f;
+							index = tag_byte & 0x3f;
 
 							if (index >= 0 && index <= 63) {
 								px.r = cache [index].r;
@@ -1247,9 +1247,9 @@ public class Qoi
 							break;
 
 						case 1:
-							byte diff_r = (byte)((reset & 0x30) >> 4);
-							byte diff_g = (byte)((reset & 0x0c) >> 2);
-							byte diff_b = (byte)(reset & 0x03);
+							byte diff_r = (byte)((tag_byte & 0x30) >> 4);
+							byte diff_g = (byte)((tag_byte & 0x0c) >> 2);
+							byte diff_b = (byte)(tag_byte & 0x03);
 							diff_r -= 2;
 							diff_g -= 2;
 							diff_b -= 2;
@@ -1260,7 +1260,7 @@ public class Qoi
 
 						case 2:
 							byte next = input [ni++];
-							int dg = (reset & 0x3f) - 32;
+							int dg = (tag_byte & 0x3f) - 32;
 							int dr = ((next & 0xf0) >> 4) + dg - 8;
 							int db = (next & 0x0f) + dg - 8;
 							px.r += (byte)dr;
@@ -1269,11 +1269,11 @@ public class Qoi
 							break;
 
 						case 3:
-							run = (byte)(reset & 0x3f);
+							run = tag_byte & 0x3f;
 							break;
 
 						default:
-							Console.WriteLine ("Unknown tag! {0}", num);
+							Console.WriteLine ("Unknown tag! {0}", tag);
 							break;
 						}
 					}
