@@ -40,7 +40,7 @@ namespace Melrefen_Viewer_2
                 byte[] tmp = new byte[4];
                 int size = 0;
                 string tag;
-                string stag = "";
+                string stream_type = "";
                            
                 do {
                     fs.ReadExactly(tmp);
@@ -48,10 +48,10 @@ namespace Melrefen_Viewer_2
 
                     if (tag.Equals("LIST"))
                     {
-                        byte[] tmp2 = new byte[8];
-                        fs.ReadExactly(tmp2, 0, tmp2.Length);
-                        size = Utils.swp(tmp2[0], tmp2[1], tmp2[2], tmp2[3]);
-                        tag = $"{(char)tmp2[4]}{(char)tmp2[5]}{(char)tmp2[6]}{((char)tmp2[7])}";
+                        byte[] list_header = new byte[8];
+                        fs.ReadExactly(list_header, 0, list_header.Length);
+                        size = Utils.swp(list_header[0], list_header[1], list_header[2], list_header[3]);
+                        tag = $"{(char)list_header[4]}{(char)list_header[5]}{(char)list_header[6]}{((char)list_header[7])}";
                         switch (tag)
                         {
 							case "movi":
@@ -93,12 +93,12 @@ namespace Melrefen_Viewer_2
                                 fs.ReadExactly(rdbuf);
                                 fs.Seek(size - 56, SeekOrigin.Current);
 
-                                stag = $"{(char)rdbuf[0]}{(char)rdbuf[1]}{(char)rdbuf[2]}{((char)rdbuf[3])}";
+                                stream_type = $"{(char)rdbuf[0]}{(char)rdbuf[1]}{(char)rdbuf[2]}{((char)rdbuf[3])}";
 
-                                string tag2 = $"{(char)rdbuf[4]}{(char)rdbuf[5]}{(char)rdbuf[6]}{((char)rdbuf[7])}";
-                                tag2 = tag2.ToLower();
+                                string codec = $"{(char)rdbuf[4]}{(char)rdbuf[5]}{(char)rdbuf[6]}{((char)rdbuf[7])}";
+                                codec = codec.ToLower();
                                 // only the video stream's codec matters; an audio stream may sit beside it
-                                if (stag.Equals("vids") && tag2 != "msvc" && tag2 != "dib ")
+                                if (stream_type.Equals("vids") && codec != "msvc" && codec != "dib ")
                                     retVal = false;
 
                                 break;
@@ -108,7 +108,7 @@ namespace Melrefen_Viewer_2
 
                                 byte[] strf_rdbuf = new byte[size]; //size
                                 fs.ReadExactly(strf_rdbuf);
-                                if (stag.Equals("vids")) // video 
+                                if (stream_type.Equals("vids")) // video 
                                 {
                                     if (strf_rdbuf.Length < 16)
                                     {
@@ -123,7 +123,7 @@ namespace Melrefen_Viewer_2
 								    Console.WriteLine("  Size: " + bmhd_w.ToString() + " x " + bmhd_h.ToString() + " x " + bmhd_d.ToString());
 							    }
 							    else
-                                    Console.WriteLine("  Ignoring: " + stag);
+                                    Console.WriteLine("  Ignoring: " + stream_type);
 
                                 break;
 
@@ -179,7 +179,7 @@ namespace Melrefen_Viewer_2
                     byte[] tmp = new byte[4];
                     byte[] buf;
                     string tag;
-                    string stag = "";
+                    string codec = "";
                     string stream_type = "";
 
                     // move along the header
@@ -245,14 +245,14 @@ namespace Melrefen_Viewer_2
 
                                     if (stream_type.Equals("vids"))
                                     {
-                                        stag = $"{(char)rdbuf[4]}{(char)rdbuf[5]}{(char)rdbuf[6]}{((char)rdbuf[7])}";
-                                        stag = stag.ToLower();
-										Console.WriteLine("  Format: [" + stag + "]");
+                                        codec = $"{(char)rdbuf[4]}{(char)rdbuf[5]}{(char)rdbuf[6]}{((char)rdbuf[7])}";
+                                        codec = codec.ToLower();
+										Console.WriteLine("  Format: [" + codec + "]");
 
-										int divider = Utils.swp(rdbuf[20], rdbuf[21], rdbuf[22], rdbuf[23]);
-										int horiz = Utils.swp(rdbuf[24], rdbuf[25], rdbuf[26], rdbuf[27]);
-                                        bmhd_fps = horiz / Math.Max(divider, 1);
-                                        Console.WriteLine("  Rate: " + horiz.ToString() + " / " + divider.ToString() + " [" + bmhd_fps.ToString() + "]");
+										int scale = Utils.swp(rdbuf[20], rdbuf[21], rdbuf[22], rdbuf[23]);
+										int rate = Utils.swp(rdbuf[24], rdbuf[25], rdbuf[26], rdbuf[27]);
+                                        bmhd_fps = rate / Math.Max(scale, 1);
+                                        Console.WriteLine("  Rate: " + rate.ToString() + " / " + scale.ToString() + " [" + bmhd_fps.ToString() + "]");
 									}
 									else
                                         Console.WriteLine("  Ignoring: " + stream_type);
@@ -304,15 +304,15 @@ namespace Melrefen_Viewer_2
 					frame.info_h = bmhd_h;
 					frame.info_d = bmhd_d;
 					frame.info_type = bmhd_type;
-					frame.info_comp = stag;
+					frame.info_comp = codec;
 					frame.info_frames = bmhd_frames;
 					frame.info_fps = bmhd_fps;
 
 					int sel = -1;
-                    if (stag.Equals("dib ")&&bmhd_d==24)
+                    if (codec.Equals("dib ")&&bmhd_d==24)
                         sel = 0;
 
-                    if (stag.Equals("msvc")&&bmhd_d==16)
+                    if (codec.Equals("msvc")&&bmhd_d==16)
 						sel = 1;
 
                     if (sel == -1)
@@ -321,11 +321,11 @@ namespace Melrefen_Viewer_2
 					}
 					else
 					{
-						byte[] RDVBuf = new byte[8];
+						byte[] frame_header = new byte[8];
 						byte[] Buf = new byte[1];
 
-						Msvc cv = new Msvc();
-						cv.direct_init(bmhd_w, bmhd_h);
+						Msvc msvc = new Msvc();
+						msvc.direct_init(bmhd_w, bmhd_h);
 
 						rgb = new byte[bmhd_w * bmhd_h * 4];
 						bitmap_rect = new Int32Rect(0, 0, bmhd_w, bmhd_h);
@@ -334,11 +334,11 @@ namespace Melrefen_Viewer_2
 
 						for (int n = 0; n < bmhd_frames; n++)
 						{
-							fs.ReadExactly(RDVBuf);
-							size = Utils.swp(RDVBuf[4], RDVBuf[5], RDVBuf[6], RDVBuf[7]);
+							fs.ReadExactly(frame_header);
+							size = Utils.swp(frame_header[4], frame_header[5], frame_header[6], frame_header[7]);
 							if (size > fs.Length - fs.Position)
 								throw new InvalidDataException("Invalid frame size");
-							if (RDVBuf[2] != 'd')
+							if (frame_header[2] != 'd')
 							{
 								// audio and other chunks between the video frames are passed over
 								fs.Seek(size + (size & 1), SeekOrigin.Current);
@@ -380,7 +380,7 @@ namespace Melrefen_Viewer_2
 					                    }
 										break;
 									case 1: // msvc
-										cv.decode_msvc(Buf, msvc_buf, bmhd_w, bmhd_h);
+										msvc.decode_msvc(Buf, msvc_buf, bmhd_w, bmhd_h);
 
 										j = 0;
 										foreach (int vs in msvc_buf)
