@@ -42,9 +42,9 @@ namespace Melrefen_Viewer_2
                         return retVal;
                     }
 
-                    byte[] ini_buf = new byte[18];
-                    fs.ReadExactly(ini_buf);
-                    if ($"{(char)ini_buf[0]}{(char)ini_buf[1]}{(char)ini_buf[2]}{((char)ini_buf[3])}" == "vido")
+                    byte[] vido_header = new byte[18];
+                    fs.ReadExactly(vido_header);
+                    if ($"{(char)vido_header[0]}{(char)vido_header[1]}{(char)vido_header[2]}{((char)vido_header[3])}" == "vido")
                     {
                         Console.WriteLine("Melrefen Video Header");
                     }
@@ -55,10 +55,10 @@ namespace Melrefen_Viewer_2
                         return retVal;
                     }
 
-                    bmhd_w = Utils.byte_swap(ini_buf[5], ini_buf[4]);
-                    bmhd_h = Utils.byte_swap(ini_buf[7], ini_buf[6]); // big endian
-                    bmhd_frames = Utils.swp(ini_buf[11], ini_buf[10], ini_buf[9], ini_buf[8]);
-                    bmhd_fps = Utils.byte_swap(ini_buf[13], ini_buf[12]);
+                    bmhd_w = Utils.byte_swap(vido_header[5], vido_header[4]);
+                    bmhd_h = Utils.byte_swap(vido_header[7], vido_header[6]); // big endian
+                    bmhd_frames = Utils.swp(vido_header[11], vido_header[10], vido_header[9], vido_header[8]);
+                    bmhd_fps = Utils.byte_swap(vido_header[13], vido_header[12]);
 
                     Console.WriteLine("*Res: " + bmhd_w.ToString() + " x " + bmhd_h.ToString());
                     Console.WriteLine("*Frames: " + bmhd_frames.ToString() + " @ " + bmhd_fps.ToString() + " fps");
@@ -89,10 +89,10 @@ namespace Melrefen_Viewer_2
                 {
                 using (System.IO.Stream fs = System.IO.File.OpenRead(fn))
                 {
-                    byte[] con_buf = new byte[12];
-                    fs.ReadExactly(con_buf);
-                    byte[] iv_buf = new byte[18];
-                    fs.ReadExactly(iv_buf);
+                    byte[] header = new byte[12];
+                    fs.ReadExactly(header);
+                    byte[] vido_header = new byte[18];
+                    fs.ReadExactly(vido_header);
 
                     if (bmhd_fps == 0)
                     {
@@ -113,16 +113,16 @@ namespace Melrefen_Viewer_2
 
                     byte[] tmp = new byte[bmhd_w / 4 * bmhd_h];
 
-                    byte[] RDVBuf = new byte[6];
+                    byte[] frame_header = new byte[6];
 
                     bitmap_rect = new Int32Rect(0, 0, bmhd_w, bmhd_h);
                     rgb = new byte[bmhd_w * bmhd_h * 4];
                     for (int n = 0; n < bmhd_frames; n++)
                     {
-                        fs.ReadExactly(RDVBuf);
-                        int index = Utils.byte_swap(RDVBuf[1], RDVBuf[0]); // this doesn't seem to be the size, but the index
-                        int len = Utils.byte_swap(RDVBuf[3], RDVBuf[2]);
-                        int type = Utils.byte_swap(RDVBuf[5], RDVBuf[4]);
+                        fs.ReadExactly(frame_header);
+                        int index = Utils.byte_swap(frame_header[1], frame_header[0]); // this doesn't seem to be the size, but the index
+                        int len = Utils.byte_swap(frame_header[3], frame_header[2]);
+                        int type = Utils.byte_swap(frame_header[5], frame_header[4]);
 
                         Console.WriteLine("Frame #: " + len.ToString() + " bytes");
 
