@@ -155,9 +155,9 @@ namespace Melrefen_Viewer_2
                     frame.info_frames = bmhd_frames;
                     frame.info_fps = bmhd_fps;
 
-                    byte[] tmp = new byte[16];
+                    byte[] frame_header = new byte[16];
                     bool draw = false;
-                    byte[] chead = new byte[6];
+                    byte[] chunk_header = new byte[6];
                     byte[] data = new byte[1];
 
 
@@ -171,34 +171,33 @@ namespace Melrefen_Viewer_2
 
                     for (int frameno = 0; frameno < bmhd_frames; frameno++)
                     {
-                        // Each 16-byte frame header is read in full, with the frame size at bytes
-                        // 4 and 5 and the chunk count at bytes 6 and 7. The chunk loop below runs
-                        // once per chunk named in that count.
-                        input.ReadExactly(tmp);
-                        int framesize = Utils.byte_swap(tmp[4], tmp[5]);
-                        int frameid = Utils.byte_swap(tmp[6], tmp[7]);
+                        // Each 16-byte frame header is read in full, with the chunk count at bytes
+                        // 6 and 7. The chunk loop below runs once per chunk named in that count.
+                        input.ReadExactly(frame_header);
+                        int chunks = Utils.byte_swap(frame_header[6], frame_header[7]);
                         draw = false;
-                        for (int chunkno = 0; chunkno < frameid; chunkno++)
+                        for (int chunkno = 0; chunkno < chunks; chunkno++)
                         {
-                            input.ReadExactly(chead);
-                            int chunk_len = Utils.swp(chead[0], chead[1], chead[2], chead[3]);
-                            int chunk_typ = Utils.byte_swap(chead[4], chead[5]);
+                            input.ReadExactly(chunk_header);
+                            int chunk_len = Utils.swp(chunk_header[0], chunk_header[1], chunk_header[2], chunk_header[3]);
+                            int chunk_typ = Utils.byte_swap(chunk_header[4], chunk_header[5]);
 
                             switch (chunk_typ)
                             {
                                 case 11: // 64-Level Color Palette Chunk
                                     {
                                         long chunk_end = input.Position + chunk_len - 6;
-                                        byte[] wh = new byte[4];
-                                        input.ReadExactly(wh);
-                                        // Each packet skips wh[2] entries, then sets wh[3] of them.
+                                        byte[] palette_header = new byte[4];
+                                        input.ReadExactly(palette_header);
+                                        // Each packet skips palette_header[2] entries, then sets
+                                        // palette_header[3] of them.
                                         int first = 0;
-                                        for (int packet = Utils.byte_swap(wh[0], wh[1]); packet > 0; packet--)
+                                        for (int packet = Utils.byte_swap(palette_header[0], palette_header[1]); packet > 0; packet--)
                                         {
-                                            first += wh[2];
+                                            first += palette_header[2];
                                             // A count of 0 means 256 colours. Byte values are never
                                             // negative, so the following < 0 check has no effect.
-                                            int ncols = wh[3];
+                                            int ncols = palette_header[3];
                                             if (ncols == 0) ncols = 256;
                                             if (ncols < 0) ncols += 256;
                                             data = new byte[ncols * 3];
@@ -222,7 +221,7 @@ namespace Melrefen_Viewer_2
                                             }
                                             first += ncols;
                                             if (packet > 1)
-                                                input.ReadExactly(wh, 2, 2);
+                                                input.ReadExactly(palette_header, 2, 2);
                                         }
                                         input.Seek(chunk_end, SeekOrigin.Begin);
                                         break;
@@ -261,9 +260,9 @@ namespace Melrefen_Viewer_2
                                                         throw new IOException("Delta packet out of range");
                                                     for (int u = 0; u < count; u++)
                                                     {
-                                                        int rv = next_byte(data, ref ix);
-                                                        if (rv < 0) rv += 256;
-                                                        imgPixels[x, row] = rv;
+                                                        int index = next_byte(data, ref ix);
+                                                        if (index < 0) index += 256;
+                                                        imgPixels[x, row] = index;
                                                         x++;
                                                     }
                                                 }
@@ -273,11 +272,11 @@ namespace Melrefen_Viewer_2
                                                     if (x + count > bmhd_w)
                                                         throw new IOException("Delta packet out of range");
 
-                                                    int rv = next_byte(data, ref ix);
-                                                    if (rv < 0) rv += 256;
+                                                    int index = next_byte(data, ref ix);
+                                                    if (index < 0) index += 256;
                                                     for (int u = 0; u < count; u++)
                                                     {
-                                                        imgPixels[x, row] = rv;
+                                                        imgPixels[x, row] = index;
                                                         x++;
                                                     }
 
@@ -290,13 +289,13 @@ namespace Melrefen_Viewer_2
                                 case 4: // 256-Color Palette Chunk
                                     {
                                         long chunk_end = input.Position + chunk_len - 6;
-                                        byte[] wh = new byte[4];
-                                        input.ReadExactly(wh);
+                                        byte[] palette_header = new byte[4];
+                                        input.ReadExactly(palette_header);
                                         int first = 0;
-                                        for (int packet = Utils.byte_swap(wh[0], wh[1]); packet > 0; packet--)
+                                        for (int packet = Utils.byte_swap(palette_header[0], palette_header[1]); packet > 0; packet--)
                                         {
-                                            first += wh[2];
-                                            int ncols = wh[3];
+                                            first += palette_header[2];
+                                            int ncols = palette_header[3];
                                             if (ncols == 0) ncols = 256;
                                             if (ncols < 0) ncols += 256;
                                             data = new byte[ncols * 3];
@@ -317,7 +316,7 @@ namespace Melrefen_Viewer_2
                                             }
                                             first += ncols;
                                             if (packet > 1)
-                                                input.ReadExactly(wh, 2, 2);
+                                                input.ReadExactly(palette_header, 2, 2);
                                         }
                                         input.Seek(chunk_end, SeekOrigin.Begin);
                                         break;
@@ -525,7 +524,7 @@ namespace Melrefen_Viewer_2
             }
             catch (System.IO.IOException ex)
             {
-                Console.WriteLine("FLC : Problem loading the file!"); ;
+                Console.WriteLine("FLC : Problem loading the file!");
                 Console.WriteLine(ex);
                 frame.set_play_button();
             }
