@@ -355,7 +355,6 @@ namespace Melrefen_Viewer_2
                     {
                         s.ReadExactly (chunk);
                         
-                        byte[] foo;
                         string tag = string.Concat (((char)chunk [0]), ((char)chunk [1]), ((char)chunk [2]), ((char)chunk [3]));
                         // Chunk sizes are big-endian, so the bytes go to Utils.swp in reverse
                         // order.
@@ -396,7 +395,7 @@ namespace Melrefen_Viewer_2
                                 
                             default:
                                 Console.WriteLine ("Skipping Chunk! {0}", tag);
-                                foo = read_chunk (s, chunk_size);
+                                read_chunk (s, chunk_size);
                                 break;
                         }
                         
@@ -430,8 +429,8 @@ namespace Melrefen_Viewer_2
                     // Two frame buffers alternate because delta frames change the frame from two
                     // frames back, so each delta is applied to the buffer shown two frames
                     // earlier.
-                    byte[] delta1 = new byte[0];
-                    byte[] delta2 = new byte[0];
+                    byte[] page1 = new byte[0];
+                    byte[] page2 = new byte[0];
                     bool extra_half_bright = false;
                     byte[] chunk = new byte[8];
                     byte[] bitmap_header = new byte[20];
@@ -441,7 +440,7 @@ namespace Melrefen_Viewer_2
                     int byte_compression = 0;
                     int body_size = 0;
                     int frames = -1;
-                    int fnum = 0;
+                    int page = 0;
                     
                     do
                     {
@@ -452,7 +451,7 @@ namespace Melrefen_Viewer_2
                         {
                             s.ReadExactly (chunk);
                             
-                            byte[] foo;
+                            byte[] chunk_data;
                             string tag = string.Concat ((char)chunk [0], (char)chunk [1], (char)chunk [2], (char)chunk [3]);
                             int chunk_size = Utils.swp (chunk [7], chunk [6], chunk [5], chunk [4]);
                             
@@ -473,24 +472,24 @@ namespace Melrefen_Viewer_2
                                     // Bytes 14-17 of the animation header hold the time between
                                     // frames in 1/60 s, so 60 divided by it gives the rate; a time
                                     // of 0 is taken as 1.
-                                    time_between_frames = chunk_size = Utils.swp (anim_hdr[17], anim_hdr[16], anim_hdr[15], anim_hdr[14]);
+                                    time_between_frames = Utils.swp (anim_hdr[17], anim_hdr[16], anim_hdr[15], anim_hdr[14]);
                                     bmhd_fps = 60 / Math.Max (time_between_frames, 1);
                                     break;
                                     
                                 case "DLTA":
-                                    foo = read_chunk (s, chunk_size);
-                                    // fnum picks the buffer to update; it flips after every frame
+                                    chunk_data = read_chunk (s, chunk_size);
+                                    // page picks the buffer to update; it flips after every frame
                                     // shown.
-                                    if (fnum == 0)
+                                    if (page == 0)
                                     {
-                                        if (decode_delta (foo, 5, delta1))
+                                        if (decode_delta (chunk_data, 5, page1))
                                         {
                                             frame_ready = true;
                                         }
                                     }
                                     else
                                     {
-                                        if (decode_delta (foo, 5, delta2))
+                                        if (decode_delta (chunk_data, 5, page2))
                                         {
                                             frame_ready = true;
                                         }
@@ -515,19 +514,19 @@ namespace Melrefen_Viewer_2
                                     if (byte_compression == 0) {bmhd_comp_txt = "Uncompressed";}
                                     Console.WriteLine ("--> Mask  : {0}", mask_len);
                                     Console.WriteLine ("--> Pic Bytes  : {0}", body_size);
-                                    delta1 = new byte[body_size];
-                                    delta2 = new byte[body_size];
+                                    page1 = new byte[body_size];
+                                    page2 = new byte[body_size];
                                     break;
                                     
                                 case "BODY":
                                     Console.WriteLine ("Loading BODY");
                                     Console.WriteLine ("--> Size  : {0}", chunk_size);
                                     byte [] bdata = read_chunk (s, chunk_size);
-                                    if (decode_body (bdata, delta1, byte_compression))
+                                    if (decode_body (bdata, page1, byte_compression))
                                     {
                                         // The first full image seeds both buffers, so the first
                                         // two deltas both start from it.
-                                        Array.Copy (delta1, delta2, delta1.Length);
+                                        Array.Copy (page1, page2, page1.Length);
                                     }
                                     frame_ready = true;
                                     break;
@@ -586,9 +585,9 @@ namespace Melrefen_Viewer_2
                                         cdata_pos = 0;
                                         for (int i = 0; i < cmap_colours && 32 + i < my_rgb.Length; i ++)
                                         {
-                                            my_rgb[32+i].r = (byte)cmap [cdata_pos] >> 1;
-                                            my_rgb[32+i].g = (byte)cmap [cdata_pos+1] >> 1;
-                                            my_rgb[32+i].b = (byte)cmap [cdata_pos+2] >> 1;
+                                            my_rgb[32+i].r = cmap [cdata_pos] >> 1;
+                                            my_rgb[32+i].g = cmap [cdata_pos+1] >> 1;
+                                            my_rgb[32+i].b = cmap [cdata_pos+2] >> 1;
                                             cdata_pos = cdata_pos + 3;
                                         }
                                     }
@@ -596,22 +595,22 @@ namespace Melrefen_Viewer_2
                                     
                                 default:
                                     Console.WriteLine ("Unknown Chunk! {0}", tag);
-                                    foo = read_chunk (s, chunk_size);
+                                    chunk_data = read_chunk (s, chunk_size);
                                     break;
                             }
                             
                         } while (frame_ready == false);
                         
-                        if (fnum == 0)
+                        if (page == 0)
                         {
-                            cydraw (delta1, bmhd_w, bmhd_h, bmhd_d);
+                            cydraw (page1, bmhd_w, bmhd_h, bmhd_d);
                         }
                         else
                         {
-                            cydraw (delta2, bmhd_w, bmhd_h, bmhd_d);
+                            cydraw (page2, bmhd_w, bmhd_h, bmhd_d);
                         }
                         
-                        fnum = 1 - fnum;
+                        page = 1 - page;
                         // The bitmap and image belong to the UI thread, so writing goes through
                         // the dispatcher and waits for it to finish.
                         frame.Dispatcher.Invoke (() =>
@@ -685,19 +684,19 @@ namespace Melrefen_Viewer_2
             if (method == 5)
             {
                 int p = 0;
-                var rec = new int [16];
+                var pointers = new int [16];
                 
                 // read the plane pointers
-                for (int i = 0; i < rec.Length && p + 3 < data.Length; i ++)
+                for (int i = 0; i < pointers.Length && p + 3 < data.Length; i ++)
                 {
-                    rec [i] = rec [i] + Utils.swp (data [p + 3], data [p + 2], data [p + 1], data [p]);
+                    pointers [i] = pointers [i] + Utils.swp (data [p + 3], data [p + 2], data [p + 1], data [p]);
                     p = p + 4;
                 }
                 
                 // scan through planes
-                for (int j = 0; j < bmhd_d && j < rec.Length; j ++)
+                for (int j = 0; j < bmhd_d && j < pointers.Length; j ++)
                 {
-                    p = rec [j];
+                    p = pointers [j];
                     int c = 0;
                     // An unchanged plane (pointer 0) is passed over; an out-of-range pointer
                     // stops, leaving the planes after it unchanged.
