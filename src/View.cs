@@ -152,8 +152,8 @@ public class View : Form
 	int i=0;
 	// Order here fixes the myBitmap index: 0 open, 1 pause, 2 play, 3 stop, 4 pound, 5 coin. Other
 	// code uses those indexes directly.
-	string[] str = {"open", "pause", "play", "stop", "pound", "coin"};
-        foreach (string btn in str) {
+	string[] icon_names = {"open", "pause", "play", "stop", "pound", "coin"};
+        foreach (string btn in icon_names) {
            if (btn!="") {
                 Console.WriteLine("Button:{0}",btn);
                 // Resources are looked up as "Melrefen_Viewer.gifs.<name>.gif". An empty name skips
