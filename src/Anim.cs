@@ -199,17 +199,6 @@ public class Anim {
         }
     }
 
-    private int byte_width(int w) {
-        int last = w*3;
-        int o=0;
-        while(true) {
-            o+=4;
-            if(o>=last)
-                break; 
-        }
-        return o;
-    }
-    
     private static byte[] read_chunk(Stream s, int size) {
         if(size < 0 || size > s.Length - s.Position)
             throw new EndOfStreamException("Chunk size out of range");
